@@ -224,7 +224,9 @@ namespace Redemption
             string tag = NormalizeTag(propTag);
             if (tag == LongTermEntryIdTag)
             {
-                return (object)EntryID ?? DBNull.Value;
+                // Only an Exchange store gives the long-term entry id; other stores read DBNull.
+                bool exchange = Folder.Store.StoreAccount.AccountType == rdoAccountType.atExchange;
+                return exchange && EntryID != null ? (object)EntryID : DBNull.Value;
             }
             object value;
             if (m_props.TryGetValue(tag, out value))

@@ -1,0 +1,48 @@
+using System;
+
+using ADODB;
+using PELDEBEX.Client.Outlook.Sync;
+using PELDEBEX.ServerCluster.Email.Capture;
+
+using Redemption;
+
+using Xunit;
+
+namespace Tests
+{
+    public class OutlookLogonTests
+    {
+        [Fact]
+        public void LoadConfigLogsOnToAnExistingProfileAndRefusesAnUnknownOne()
+        {
+            using (ModuleHarness h = new ModuleHarness(start: false))
+            {
+                h.Module.LoadConfig(new Account() { Profile = "OUTLOOK" });
+                Assert.NotNull(OutlookObj.RdoSession.Stores.GetStoreFromID(h.Store.EntryID));
+
+                OutlookObj.RdoSession = null;
+                ApplicationException ex = Assert.Throws<ApplicationException>(() => h.Module.LoadConfig(new Account() { Profile = "Nobody" }));
+                Assert.Equal("Failed to find Outlook profile 'Nobody'!", ex.Message);
+            }
+        }
+
+        [Fact]
+        public void GetEntryIdTakesTheLongTermIdAndFallsBackToEntryId()
+        {
+            using (ModuleHarness h = new ModuleHarness(start: false))
+            {
+                RDOFolder pstFolder = RDOMailbox.AddFolder(RDOMailbox.AddStore(ModuleHarness.Profile, "Archive", rdoAccountType.atPOP3), "Contacts");
+                string sql = "SELECT EntryID, \"http://schemas.microsoft.com/mapi/proptag/0x66700102\", FirstName FROM Folder";
+                foreach (RDOFolder folder in new[] { h.Contacts, pstFolder })
+                {
+                    RDOMail contact = folder.Items.Add(rdoItemType.olContactItem);
+                    contact.Save();
+
+                    Recordset rows = (Recordset)folder.Items.MAPITable.ExecSQL(sql);
+                    Assert.Equal(contact.EntryID, OutlookObj.GetEntryId(rows));
+                    Assert.Equal(folder == h.Contacts, rows.Fields[MAPIConstants.PR_LONGTERM_ENTRYID_FROM_TABLE].Value != DBNull.Value);
+                }
+            }
+        }
+    }
+}
