@@ -716,9 +716,9 @@ namespace PELDEBEX.Client.Outlook.Sync
                         company.Company.Comment = outlookContact.Body;
                         if (phone != null)
                             company.PhoneNumbers = new[] {phone};
-                        // Only addresses labelled "Work:" (case-insensitive) are copied onto a
+                        // Only addresses labelled "Business:" (case-insensitive) are copied onto a
                         // newly created company.
-                        company.PostAddresses = addresses.Where(e => string.Compare(e.Label,"Work:",true) == 0).ToArray();
+                        company.PostAddresses = addresses.Where(e => string.Compare(e.Label,"Business:",true) == 0).ToArray();
 
                         companyId = Shared.CompanyDB.Insert(this, company);
                     }
@@ -1568,7 +1568,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                         }
                     }
 
-                    if (prime == null)
+                    if (prime == null || prime.ParentId != root.CategoryId)
                     {
                         continue;
                     }

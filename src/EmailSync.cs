@@ -211,6 +211,14 @@ namespace PELDEBEX.Client.Outlook.Sync
                 headerDest.LastSyncExternal);
         }
         /// <summary>
+        /// A server e-mail paired with an Outlook mail by its message id changes nothing in
+        /// Outlook; the link is written with both sides' times, so the pair reads as in step.
+        /// </summary>
+        protected override void UpdateOutlookHeader(OutlookEmailHeader headerSrc, EmailHeaderLong headerDest, DateTime lastModified)
+        {
+            AddOrUpdateEmailItemHeader(headerDest.Id, headerSrc.Id, headerSrc.OutlookStoreId, headerSrc.OutlookFolderId, headerSrc.MessageId, headerDest.LastSync, lastModified);
+        }
+        /// <summary>
         /// Loads the server header by id and overwrites its Outlook ids and both sync times, or
         /// creates a new one when none exists. MessageId is accepted but never written. A save
         /// failure is logged and raised as an ApplicationException.

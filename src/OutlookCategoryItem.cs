@@ -36,7 +36,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             {
                 // Clamps a future LastTimeUsed to now, so LastModified is never later than the
                 // current time. LastModified reads Category directly, with no null check.
-                return Category.LastTimeUsed > DateTime.Now ? DateTime.Now : Category.LastTimeUsed;
+                return (Category.LastTimeUsed > DateTime.Now ? DateTime.Now : Category.LastTimeUsed).ToUniversalTime();
             }
         }
         public DateTime LastSync { get; set; }

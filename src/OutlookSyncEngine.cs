@@ -191,13 +191,13 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                 foreach (SyncStep step in destSteps)
                 {
                     if (m_stop) break;
-                    if (Commit(step, steps.Count, ++current)) counts[(int)step.Action]++; else failed++;
+                    Count(Commit(step, steps.Count, ++current), step, counts, ref failed);
                 }
                 OnCommitDestListsCompleted();
                 foreach (SyncStep step in srcSteps)
                 {
                     if (m_stop) break;
-                    if (Commit(step, steps.Count, ++current)) counts[(int)step.Action]++; else failed++;
+                    Count(Commit(step, steps.Count, ++current), step, counts, ref failed);
                 }
             }
             finally
@@ -339,10 +339,19 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
             }
         }
 
+        private static void Count(bool? done, SyncStep step, int[] counts, ref int failed)
+        {
+            if (done == true)
+                counts[(int)step.Action]++;
+            else if (done == false)
+                failed++;
+        }
+
         /// <summary>
-        /// Runs one step; a failure is logged and raised as SyncException, and the run goes on.
+        /// Runs one step: true when done, null when an add gave nothing back (not added), false
+        /// when it failed; a failure is logged and raised as SyncException, and the run goes on.
         /// </summary>
-        private bool Commit(SyncStep step, int total, int current)
+        private bool? Commit(SyncStep step, int total, int current)
         {
             RaiseSyncProgress(total, current, String.Format("{0} {1}: {2}", step.Action, GetEntityName(),
                 step.HeaderSrc != null ? GetHeaderSrcLog(step.HeaderSrc) : GetHeaderDestLog(step.HeaderDest)));
@@ -353,8 +362,9 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                     case SyncAction.AddToDest:
                     {
                         TEntityDest entityDest = AddOutlookEntityToInfoFlo(LoadEntityFromOutlook(step.HeaderSrc));
-                        if (entityDest != null)
-                            AddInfoFloHeader(entityDest, step.HeaderSrc);
+                        if (entityDest == null)
+                            return null;
+                        AddInfoFloHeader(entityDest, step.HeaderSrc);
                         break;
                     }
                     case SyncAction.UpdateDest:
@@ -371,8 +381,9 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                     case SyncAction.AddToSrc:
                     {
                         TEntitySrc entitySrc = AddInfoFloEntityToOutlook(LoadEntityFromInfoFlo(step.HeaderDest));
-                        if (entitySrc != null)
-                            AddOutlookHeader(entitySrc, step.HeaderDest);
+                        if (entitySrc == null)
+                            return null;
+                        AddOutlookHeader(entitySrc, step.HeaderDest);
                         break;
                     }
                     case SyncAction.UpdateSrc:

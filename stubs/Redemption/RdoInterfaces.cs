@@ -10,6 +10,7 @@ namespace Redemption
         RDOProfiles Profiles { get; }
         RDOStores Stores { get; }
         RDOCategories Categories { get; }
+        bool LoggedOn { get; }
         void Logon(object profileName = null, object password = null, object showDialog = null, object newSession = null, object parentWindowHandle = null, object noMailbox = null);
         void Logoff();
         RDOMail GetMessageFromID(string entryIDMessage, object entryIDStore = null, object flags = null);

@@ -32,6 +32,11 @@ namespace Redemption
             get { return new MemCategories(GetProfile()); }
         }
 
+        public bool LoggedOn
+        {
+            get { return m_profileName != null; }
+        }
+
         public void Logon(object profileName = null, object password = null, object showDialog = null, object newSession = null, object parentWindowHandle = null, object noMailbox = null)
         {
             string name = profileName as string;

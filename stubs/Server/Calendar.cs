@@ -37,6 +37,15 @@ namespace PELDEBEX.Client.Access.Proxy
             S.CalendarHeaders.Delete(new CalendarHeaderLong() { Id = id });
         }
 
+        // Seeding: deletes the item on the server (soft); its sync header stays and reports it deleted.
+        public void Delete(Guid id)
+        {
+            CalendarRecord record = S.Calendars[id];
+            record.Deleted = true;
+            record.Item.Calendar.ModifiedOn = S.Now();
+            record.LastModified = record.Item.Calendar.ModifiedOn;
+        }
+
         // The item whose stored header has that Outlook entry id or global appointment id.
         public CalendarLong GetItemBySyncIds(string outlookEntryId, string globalAppointmentId)
         {
@@ -158,6 +167,11 @@ namespace PELDEBEX.Client.Access.Proxy
                     item.Recurrence.Id = Guid.NewGuid();
                 }
                 item.Calendar.RecurrenceId = item.Recurrence.Id;
+                // A deleted occurrence is kept as an exception record of its own, so it has an id.
+                foreach (RecurrenceException exception in item.Recurrence.RecurrenceExceptions.Where(e => e.Deleted && e.ExceptionItem == null))
+                {
+                    exception.ExceptionItem = new CalendarLong() { Calendar = new PELDEBEX.ServerCluster.Calendar.Calendar() { RecurrenceType = RecurrenceType.PELDEBEXRecurrenceExceptionDeleted, OriginalDate = exception.OriginalDate.ToUniversalTime() } };
+                }
                 foreach (CalendarLong exceptionItem in Parts(item).Skip(1))
                 {
                     if (exceptionItem.Calendar.Id == Guid.Empty)

@@ -164,5 +164,11 @@ namespace PELDEBEX.Client.Access.Proxy
             ItemNew found = s.ItemNews.FirstOrDefault(n => n.ItemId == record.Item.Id && n.ItemType == itemType && n.UserId == userId && n.Direction == direction);
             return found == null ? null : Copy.Deep(found);
         }
+
+        // Seeding entry: lists an e-mail (by its id) in one more user list, e.g. Sent as well as Inbox.
+        public void Insert(ItemNew itemNew)
+        {
+            ServerProvider.Store.ItemNews.Add(Copy.Deep(itemNew));
+        }
     }
 }
