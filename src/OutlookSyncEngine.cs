@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 using PELDEBEX.ServerCluster.Common;
@@ -319,14 +320,13 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                 }
             }
 
-            steps.RemoveAll(s => !IsAllowed(s.Action));
-            steps.Sort((a, b) => a.Action.CompareTo(b.Action));
-            return steps;
+            // A stable sort: the items of each kind keep the order of the header lists.
+            return steps.Where(s => IsAllowed(s.Action)).OrderBy(s => s.Action).ToList();
         }
 
         private bool IsAllowed(SyncAction action)
         {
-            SyncConfig config = SyncConfig ?? new SyncConfig();
+            SyncConfig config = SyncConfig;
             bool toDest = action <= SyncAction.DeleteFromDest;
             if (toDest ? config.SyncMode == SyncMode.DIRECTION_BACKWARD : config.SyncMode == SyncMode.DIRECTION_FORWARD)
                 return false;
