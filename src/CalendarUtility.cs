@@ -762,7 +762,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 }
                 else if (calendarLong.Recurrence.Range == RecurrenceRange.DateEnd)
                 {
-                    recPattern.EndTime = calendarLong.Recurrence.EndTime;
+                    recPattern.EndTime = calendarLong.Recurrence.EndTime.ToLocalTime();
                 }
                 else if (calendarLong.Recurrence.Range == RecurrenceRange.OccurrencesCount)
                 {

@@ -40,6 +40,8 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
         }
 
         private volatile bool m_stop;
+        // The server headers that this run's AddToDest steps linked (by id): not added to Outlook again.
+        private readonly HashSet<Guid> m_linkedDest = new HashSet<Guid>();
 
         protected OutlookSync()
         {
@@ -166,6 +168,7 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
         public void Sync()
         {
             m_stop = false;
+            m_linkedDest.Clear();
             int[] counts = new int[6];
             int failed = 0;
             RaiseSyncStart(String.Format("Starting {0} {1} sync...", GetSrcName(), GetEntityName()));
@@ -348,7 +351,8 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
         }
 
         /// <summary>
-        /// Runs one step: true when done, null when an add gave nothing back (not added), false
+        /// Runs one step: true when done, null when an add gave nothing back or an AddToSrc meets a
+        /// server header that this run just linked (not added), false
         /// when it failed; a failure is logged and raised as SyncException, and the run goes on.
         /// </summary>
         private bool? Commit(SyncStep step, int total, int current)
@@ -364,7 +368,9 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                         TEntityDest entityDest = AddOutlookEntityToInfoFlo(LoadEntityFromOutlook(step.HeaderSrc));
                         if (entityDest == null)
                             return null;
-                        AddInfoFloHeader(entityDest, step.HeaderSrc);
+                        THeaderDest headerDest = AddInfoFloHeader(entityDest, step.HeaderSrc);
+                        if (headerDest != null)
+                            m_linkedDest.Add(headerDest.Id);
                         break;
                     }
                     case SyncAction.UpdateDest:
@@ -380,6 +386,8 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                         break;
                     case SyncAction.AddToSrc:
                     {
+                        if (m_linkedDest.Contains(step.HeaderDest.Id))
+                            return null;
                         TEntitySrc entitySrc = AddInfoFloEntityToOutlook(LoadEntityFromInfoFlo(step.HeaderDest));
                         if (entitySrc == null)
                             return null;

@@ -161,6 +161,36 @@ namespace Tests
         }
 
         [Fact]
+        public void ServerSeriesEndingOnALocalDateKeepsItsLastOccurrenceAheadOfUtc()
+        {
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (ModuleHarness h = new ModuleHarness(calendar: true))
+                {
+                    // weekly on Wednesdays, 3 to 31 March 2027; the server holds the end in UTC (30 March 18:30)
+                    DateTime start = new DateTime(2027, 3, 3, 9, 0, 0, DateTimeKind.Local).ToUniversalTime();
+                    DateTime last = new DateTime(2027, 3, 31, 0, 0, 0, DateTimeKind.Local);
+                    Recurrence weekly = new Recurrence() { RecurrenceFrequency = RecurrenceFrequency.Weekly, DayOfWeek = DayOfWeek.Wednesday, Periodicity = 1, Duration = 60, StartTime = start, EndTime = last.ToUniversalTime(), Range = RecurrenceRange.DateEnd };
+                    CommonLib.InstanceOf().InsertCalendarItem(new CalendarLong() { Calendar = new Calendar() { Subject = "Weekly", StartTime = start, EndTime = start.AddHours(1) }, Recurrence = weekly }, null);
+
+                    Assert.DoesNotContain(h.SyncNow(), e => e.Contains("Exception"));
+
+                    RDOAppointmentItem item = h.Calendar.Items.Cast<RDOAppointmentItem>().Single(x => x.Subject == "Weekly");
+                    Assert.Equal(last, item.GetRecurrencePattern().EndTime.Date);
+                    Assert.NotNull(Occurrence(item, last));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void CalendarViewOfAnotherUserIsNotTold()
         {
             using (ModuleHarness h = new ModuleHarness(calendar: true))

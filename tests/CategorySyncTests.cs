@@ -125,9 +125,11 @@ namespace Tests
                 Guid nestedId = AddServer("Nested", G.LoginUserId, AddServer("Parent", Guid.NewGuid()));
                 AddServer("Plain", G.LoginUserId);
 
-                h.SyncNow();
+                List<string> events = h.SyncNow();
 
-                // The root's "same" is reused; "Nested" below another category is not a root one.
+                // The root's "same" is reused and linked, and not added to Outlook again; "Nested"
+                // below another category is not a root one.
+                Assert.Empty(Failures(events));
                 Assert.Equal(new[] { "Nested", "Parent", "Plain", "same" }, Server().Select(c => c.Name).OrderBy(n => n));
                 Assert.Equal(same.CategoryID, LinkOf(sameId));
                 Assert.Equal(nested.CategoryID, LinkOf(Server("Nested").Id));
@@ -135,6 +137,7 @@ namespace Tests
                 Assert.Equal(1, Outlook().Count(c => c.Name.Equals("same", StringComparison.OrdinalIgnoreCase)));
                 Assert.Equal(rdoCategoryColor.olCategoryColorNone, Outlook("Plain").Color);
                 Assert.Equal(rdoCategoryColor.olCategoryColorNone, Outlook("Parent").Color);
+                Assert.Contains(Nothing, h.SyncNow().Select(e => e.Substring(e.IndexOf(": ") + 2)));
             }
         }
 
