@@ -39,7 +39,7 @@ public static class Program
         HostGlobal.IsClientConnected = true;
 
         // The user's Outlook: one profile, one mailbox with the four folders.
-        RDOStore store = RDOMailbox.AddStore(Profile, "Mailbox", rdoAccountType.atExchange);
+        RDOStore store = RDOMailbox.AddStore(Profile, rdoAccountType.atExchange);
         RDOMailbox.SetOwnerAddress(Profile, Me);
         RDOFolder contacts = RDOMailbox.AddFolder(store, "Contacts");
         RDOFolder calendar = RDOMailbox.AddFolder(store, "Calendar");
@@ -68,7 +68,7 @@ public static class Program
         contact.Email1Address = "olivia@example.com";
         contact.Save();
 
-        DateTime monday = DateTime.Today.AddDays(((int)System.DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek + 7) % 7 + 1);
+        DateTime monday = DateTime.Today.AddDays(((int)System.DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek + 6) % 7 + 1);
         RDOAppointmentItem meeting = (RDOAppointmentItem)calendar.Items.Add(rdoItemType.olAppointmentItem);
         meeting.Subject = "Weekly Outlook meeting";
         meeting.Start = monday.AddHours(9);

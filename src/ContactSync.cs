@@ -1568,7 +1568,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                         }
                     }
 
-                    if (prime == null || prime.ParentId != root.CategoryId)
+                    if (prime == null)
                     {
                         continue;
                     }

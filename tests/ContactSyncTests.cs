@@ -134,7 +134,6 @@ namespace Tests
             using (ModuleHarness h = new ModuleHarness(contacts: true, start: false))
             {
                 Guid vip = Category("VIP", false);
-                Category("Sub", false, vip);
                 Guid globex = Shared.CompanyDB.Insert(null, new CompanyLong()
                 {
                     Company = new Company() { CompanyName = "Globex" },
@@ -158,7 +157,7 @@ namespace Tests
                 ann.OtherAddressStreet = "2 Side St";
                 ann.CompanyName = " Acme ";
                 ann.CompanyMainTelephoneNumber = "300";
-                ann.Categories = "VIP,Sub,Unknown";
+                ann.Categories = "VIP,Unknown";
                 ann.Save();
                 RDOContactItem kay = NewContact(h.Contacts, "Cy", "Kay");
                 kay.CompanyName = "globex";

@@ -212,7 +212,7 @@ namespace Tests
         {
             using (ModuleHarness h = new ModuleHarness(email: true))
             {
-                RDOStore imap = RDOMailbox.AddStore(ModuleHarness.Profile, "Imap", rdoAccountType.atIMAP);
+                RDOStore imap = RDOMailbox.AddStore(ModuleHarness.Profile, rdoAccountType.atIMAP);
                 RDOFolder imapInbox = RDOMailbox.AddFolder(imap, "Inbox");
                 h.Account.EmailSyncFolders.Add(ModuleHarness.Folder(imapInbox, FolderType.Incoming, false));
                 AddMail(imapInbox, "Imap zero");

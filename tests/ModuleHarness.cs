@@ -51,7 +51,7 @@ namespace Tests
             PELDEBEX.Client.Global.Global.IsClientConnected = true;
             PELDEBEX.Client.Global.Global.IsSyncing = false;
 
-            Store = RDOMailbox.AddStore(Profile, "Mailbox", rdoAccountType.atExchange);
+            Store = RDOMailbox.AddStore(Profile, rdoAccountType.atExchange);
             RDOMailbox.SetOwnerAddress(Profile, UserAddress);
             Contacts = RDOMailbox.AddFolder(Store, "Contacts");
             Calendar = RDOMailbox.AddFolder(Store, "Calendar");

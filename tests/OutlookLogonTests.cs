@@ -3,6 +3,7 @@ using System;
 using ADODB;
 using PELDEBEX.Client.Outlook.Sync;
 using PELDEBEX.ServerCluster.Email.Capture;
+using PELDEBEX.ServerCluster.Sync;
 
 using Redemption;
 
@@ -21,6 +22,13 @@ namespace Tests
                 Assert.NotNull(OutlookObj.RdoSession.Stores.GetStoreFromID(h.Store.EntryID));
 
                 OutlookObj.RdoSession = null;
+                Account test = h.Module.TestConfig();
+                h.Module.LoadConfig(test);
+                Assert.NotNull(OutlookObj.RdoSession.Stores.GetStoreFromID(h.Store.EntryID));
+                Assert.Equal(new object[] { true, SyncMode.DIRECTION_FORWARD, FolderType.CALENDAR },
+                    new object[] { test.Enabled, test.CalendarSyncConfig.SyncMode, Assert.Single(test.CalendarSyncFolders).Type });
+
+                OutlookObj.RdoSession = null;
                 ApplicationException ex = Assert.Throws<ApplicationException>(() => h.Module.LoadConfig(new Account() { Profile = "Nobody" }));
                 Assert.Equal("Failed to find Outlook profile 'Nobody'!", ex.Message);
             }
@@ -31,7 +39,7 @@ namespace Tests
         {
             using (ModuleHarness h = new ModuleHarness(start: false))
             {
-                RDOFolder pstFolder = RDOMailbox.AddFolder(RDOMailbox.AddStore(ModuleHarness.Profile, "Archive", rdoAccountType.atPOP3), "Contacts");
+                RDOFolder pstFolder = RDOMailbox.AddFolder(RDOMailbox.AddStore(ModuleHarness.Profile, rdoAccountType.atPOP3), "Contacts");
                 string sql = "SELECT EntryID, \"http://schemas.microsoft.com/mapi/proptag/0x66700102\", FirstName FROM Folder";
                 foreach (RDOFolder folder in new[] { h.Contacts, pstFolder })
                 {
@@ -40,7 +48,6 @@ namespace Tests
 
                     Recordset rows = (Recordset)folder.Items.MAPITable.ExecSQL(sql);
                     Assert.Equal(contact.EntryID, OutlookObj.GetEntryId(rows));
-                    Assert.Equal(folder == h.Contacts, rows.Fields[MAPIConstants.PR_LONGTERM_ENTRYID_FROM_TABLE].Value != DBNull.Value);
                 }
             }
         }

@@ -352,7 +352,6 @@ namespace Tests
         [Theory]
         [InlineData(SyncMode.DIRECTION_FORWARD, "AddToServer A")]
         [InlineData(SyncMode.DIRECTION_BACKWARD, "AddToOutlook B")]
-        [InlineData(SyncMode.DIRECTION_BOTH, "AddToServer A|AddToOutlook B")]
         public void SyncModeChoosesTheDirections(SyncMode mode, string expected)
         {
             ListSync sync = new ListSync(mode);

@@ -79,11 +79,6 @@ namespace PELDEBEX.Client.HostModules
             ModuleInfoCollection.DefaultModule.AddSupportedEvent(RemoveEmail, new EventModuleHandler(OnRemoveEmail));
         }
 
-        protected override void DisposeModule()
-        {
-            ModuleInfoCollection.DefaultModule.RemoveSupportedEvent(RemoveEmail, new EventModuleHandler(OnRemoveEmail));
-        }
-
         private System.EventArgs OnRemoveEmail(string key, object sender, System.EventArgs e)
         {
             foreach (RemoveEmailEventArgs item in ((RemoveEmailEventArgsList)e).Items)

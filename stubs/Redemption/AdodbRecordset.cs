@@ -21,15 +21,13 @@ namespace ADODB
     {
     }
 
-    public interface Fields : IEnumerable
+    public interface Fields
     {
-        int Count { get; }
         Field this[object index] { get; }
     }
 
     public interface Field
     {
-        string Name { get; }
         object Value { get; }
     }
 
@@ -55,11 +53,6 @@ namespace ADODB
             get { return this; }
         }
 
-        public int Count
-        {
-            get { return m_columns.Count; }
-        }
-
         // By position or by column name (case-insensitive, quotes included).
         public Field this[object index]
         {
@@ -76,7 +69,7 @@ namespace ADODB
                 {
                     throw new InvalidOperationException("Either BOF or EOF is true.");
                 }
-                return new MemField(m_columns[column], m_rows[m_position][column]);
+                return new MemField(m_rows[m_position][column]);
             }
         }
 
@@ -88,25 +81,15 @@ namespace ADODB
             }
             m_position++;
         }
-
-        public IEnumerator GetEnumerator()
-        {
-            for (int i = 0; i < m_columns.Count; i++)
-            {
-                yield return this[i];
-            }
-        }
     }
 
     internal class MemField : Field
     {
-        public MemField(string name, object value)
+        public MemField(object value)
         {
-            Name = name;
             Value = value;
         }
 
-        public string Name { get; private set; }
         public object Value { get; private set; }
     }
 }

@@ -351,11 +351,6 @@ namespace Redemption
             m_exceptions = exceptions;
         }
 
-        public int Count
-        {
-            get { return m_exceptions.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return m_exceptions.GetEnumerator();

@@ -19,7 +19,6 @@ namespace Redemption
 
     public interface RDOProfiles : IEnumerable
     {
-        int Count { get; }
     }
 
     public interface RDOStores
@@ -31,22 +30,17 @@ namespace Redemption
     public interface RDOStore
     {
         string EntryID { get; }
-        string Name { get; }
         RDOAccount StoreAccount { get; }
         RDOFolder GetFolderFromID(string entryIDFolder, object flags = null);
     }
 
     public interface RDOAccount
     {
-        string Name { get; }
         rdoAccountType AccountType { get; }
     }
 
     public interface RDOAddressEntry
     {
-        string Name { get; }
-        string Address { get; }
-        string Type { get; }
         string SMTPAddress { get; }
     }
 
@@ -65,7 +59,6 @@ namespace Redemption
     // Lists the saved items of the folder.
     public interface RDOItems : IEnumerable
     {
-        int Count { get; }
         _IMAPITable MAPITable { get; }
         RDOMail Add(object type = null);
     }
@@ -97,7 +90,6 @@ namespace Redemption
         string SenderName { get; set; }
         string SenderEmailAddress { get; set; }
         string To { get; set; }
-        string CC { get; set; }
         RDOItemFields Fields { get; }
         object get_Fields(object propTag);
         void Save();
@@ -241,7 +233,6 @@ namespace Redemption
 
     public interface RDOExceptions : IEnumerable
     {
-        int Count { get; }
     }
 
     public interface RDOException
@@ -253,7 +244,6 @@ namespace Redemption
 
     public interface RDOCategories : IEnumerable
     {
-        int Count { get; }
         RDOCategory Add(string name, rdoCategoryColor color = rdoCategoryColor.olCategoryColorNone, object shortcutKey = null);
     }
 

@@ -41,7 +41,6 @@ namespace Redemption
         public string SenderName { get { return Text(); } set { SetText(value); } }
         public string SenderEmailAddress { get { return Text(); } set { SetText(value); } }
         public string To { get { return Text(); } set { SetText(value); } }
-        public string CC { get { return Text(); } set { SetText(value); } }
         public virtual string Subject { get { return Text(); } set { SetText(value); } }
 
         public object Parent
@@ -115,7 +114,6 @@ namespace Redemption
                 message.Headers.Remove(HeaderId.From);
             }
             AddAddresses(message.To, To);
-            AddAddresses(message.Cc, CC);
             message.Subject = Subject ?? string.Empty;
             if (m_sentOn.HasValue)
             {
@@ -166,7 +164,6 @@ namespace Redemption
             SenderEmailAddress = from == null ? null : from.Address;
             SenderName = from == null ? null : (string.IsNullOrEmpty(from.Name) ? from.Address : from.Name);
             To = JoinAddresses(message.To);
-            CC = JoinAddresses(message.Cc);
         }
 
         // A MAPI table column: a quoted property tag, or a plain property name; missing/null is DBNull.Value.

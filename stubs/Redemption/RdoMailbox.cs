@@ -23,7 +23,7 @@ namespace Redemption
         }
 
         // Creates the profile when it is missing; every seeded store gets an account of the given type.
-        public static RDOStore AddStore(string profileName, string storeName, rdoAccountType accountType)
+        public static RDOStore AddStore(string profileName, rdoAccountType accountType)
         {
             MemProfile profile = FindProfile(profileName);
             if (profile == null)
@@ -31,7 +31,7 @@ namespace Redemption
                 profile = new MemProfile(profileName);
                 m_profiles.Add(profile);
             }
-            MemStore store = new MemStore(profile, storeName, new MemAccount(storeName, accountType));
+            MemStore store = new MemStore(profile, new MemAccount(accountType));
             profile.Stores.Add(store);
             return store;
         }
@@ -135,13 +135,11 @@ namespace Redemption
 
     internal class MemAccount : RDOAccount
     {
-        public MemAccount(string name, rdoAccountType type)
+        public MemAccount(rdoAccountType type)
         {
-            Name = name;
             AccountType = type;
         }
 
-        public string Name { get; private set; }
         public rdoAccountType AccountType { get; private set; }
     }
 
@@ -155,24 +153,15 @@ namespace Redemption
         }
 
         public string EntryID { get; private set; }
-        public string Name
-        {
-            get { return SMTPAddress; }
-        }
         public string Address { get; private set; }
-        public string Type
-        {
-            get { return "EX"; }
-        }
         public string SMTPAddress { get; private set; }
     }
 
     internal class MemStore : RDOStore
     {
-        public MemStore(MemProfile profile, string name, RDOAccount account)
+        public MemStore(MemProfile profile, RDOAccount account)
         {
             Profile = profile;
-            Name = name;
             StoreAccount = account;
             EntryID = MemIds.NewEntryId();
             Folders = new List<MemFolder>();
@@ -181,7 +170,6 @@ namespace Redemption
         public MemProfile Profile { get; private set; }
         public List<MemFolder> Folders { get; private set; }
         public string EntryID { get; private set; }
-        public string Name { get; private set; }
         public RDOAccount StoreAccount { get; private set; }
 
         public RDOFolder GetFolderFromID(string entryIDFolder, object flags = null)
@@ -214,11 +202,6 @@ namespace Redemption
         public RDOItems Items
         {
             get { return this; }
-        }
-
-        public int Count
-        {
-            get { return SavedItems.Count; }
         }
 
         public _IMAPITable MAPITable

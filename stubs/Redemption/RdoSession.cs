@@ -107,11 +107,6 @@ namespace Redemption
             m_names = names;
         }
 
-        public int Count
-        {
-            get { return m_names.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return m_names.GetEnumerator();
@@ -125,11 +120,6 @@ namespace Redemption
         public MemCategories(MemProfile profile)
         {
             m_profile = profile;
-        }
-
-        public int Count
-        {
-            get { return m_profile.Categories.Count; }
         }
 
         public IEnumerator GetEnumerator()

@@ -121,11 +121,6 @@ namespace PELDEBEX.Client.Access.Proxy
     {
         private readonly Dictionary<Guid, TH> m_headers = new Dictionary<Guid, TH>();
 
-        public bool Contains(Guid id)
-        {
-            return m_headers.ContainsKey(id);
-        }
-
         public IEnumerable<TH> All
         {
             get { return m_headers.Values; }
