@@ -1,7 +1,6 @@
 // Stand-in for ADODB (the recordsets Redemption's MAPITable.ExecSQL returns) and for the SQL that
 // ExecSQL reads: an in-memory table over a folder's items (see README).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
