@@ -27,12 +27,9 @@ namespace PELDEBEX.Client.Access.Proxy
         // header, so it is not offered to the sync again.
         public void DeleteSyncedItem(Guid id)
         {
-            CalendarRecord record = S.Calendars[id];
-            if (!record.Deleted)
+            if (!S.Calendars[id].Deleted)
             {
-                record.Deleted = true;
-                record.Item.Calendar.ModifiedOn = S.Now();
-                record.LastModified = record.Item.Calendar.ModifiedOn;
+                Delete(id);
             }
             S.CalendarHeaders.Delete(new CalendarHeaderLong() { Id = id });
         }
