@@ -163,10 +163,7 @@ namespace Tests
         [Fact]
         public void ServerSeriesEndingOnALocalDateKeepsItsLastOccurrenceAheadOfUtc()
         {
-            string tz = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
-            TimeZoneInfo.ClearCachedData();
-            try
+            using (new TimeZoneScope("Asia/Kolkata"))
             {
                 using (ModuleHarness h = new ModuleHarness(calendar: true))
                 {
@@ -182,11 +179,6 @@ namespace Tests
                     Assert.Equal(last, item.GetRecurrencePattern().EndTime.Date);
                     Assert.NotNull(Occurrence(item, last));
                 }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", tz);
-                TimeZoneInfo.ClearCachedData();
             }
         }
 

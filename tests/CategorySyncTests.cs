@@ -205,10 +205,7 @@ namespace Tests
         {
             // Outlook's LastTimeUsed is local time; a zone away from UTC shows a mix-up with the
             // server's UTC times.
-            string tz = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Etc/GMT+5");
-            TimeZoneInfo.ClearCachedData();
-            try
+            using (new TimeZoneScope("Etc/GMT+5"))
             {
                 using (ModuleHarness h = Start(CategoryColor.Red))
                 {
@@ -226,11 +223,6 @@ namespace Tests
                     Assert.Equal("Renamed on server", Shared.CategoryDB.Read(fromServer).Category.Name);
                     Assert.NotNull(Outlook("Renamed on server"));
                 }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", tz);
-                TimeZoneInfo.ClearCachedData();
             }
         }
     }

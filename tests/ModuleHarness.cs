@@ -128,4 +128,28 @@ namespace Tests
             }
         }
     }
+
+    /// <summary>
+    /// Sets the machine's zone (TZ) for a test and puts the one before back on dispose.
+    /// </summary>
+    public sealed class TimeZoneScope : IDisposable
+    {
+        private readonly string m_zone = Environment.GetEnvironmentVariable("TZ");
+
+        public TimeZoneScope(string zone)
+        {
+            Set(zone);
+        }
+
+        public void Dispose()
+        {
+            Set(m_zone);
+        }
+
+        private static void Set(string zone)
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
+    }
 }

@@ -77,17 +77,22 @@ namespace Tests
             throw new Xunit.Sdk.XunitException("no run within " + seconds + " s: " + string.Join(" | ", Events(h)));
         }
 
-        /// <summary>Performs a host action or raises a host event from inside the module's progress event.</summary>
-        private static EventModuleHandler OnProgress(Action action)
+        /// <summary>
+        /// Performs SyncNow while a host action or host event runs from inside each of the module's
+        /// progress events; returns the run's events.
+        /// </summary>
+        private static List<string> SyncNowWhileProgress(ModuleHarness h, Action action)
         {
             EventModuleHandler handler = (key, sender, e) => { action(); return null; };
             ModuleInfoCollection.DefaultModule.AddSupportedEvent(EventKeys.AccountSyncProgress, handler);
-            return handler;
-        }
-
-        private static void Unhook(EventModuleHandler handler)
-        {
-            ModuleInfoCollection.DefaultModule.RemoveSupportedEvent(EventKeys.AccountSyncProgress, handler);
+            try
+            {
+                return h.SyncNow();
+            }
+            finally
+            {
+                ModuleInfoCollection.DefaultModule.RemoveSupportedEvent(EventKeys.AccountSyncProgress, handler);
+            }
         }
 
         [Fact]
@@ -112,16 +117,7 @@ namespace Tests
             {
                 Assert.False(h.Account.Enabled);
                 AddContacts(h, "Lee");
-                EventModuleHandler again = OnProgress(() => h.Module.PerformAction(OutlookSupportedKeys.SyncNow, h, null));
-                List<string> events;
-                try
-                {
-                    events = h.SyncNow();
-                }
-                finally
-                {
-                    Unhook(again);
-                }
+                List<string> events = SyncNowWhileProgress(h, () => h.Module.PerformAction(OutlookSupportedKeys.SyncNow, h, null));
                 Assert.Equal(Start, events.First());
                 Assert.Contains(EventKeys.AccountSyncStart + ": Starting Outlook contact sync...", events);
                 Assert.Contains(events, e => e.StartsWith(EventKeys.AccountSyncProgress + ": ") && e.Contains("Lee"));
@@ -186,47 +182,22 @@ namespace Tests
             {
                 AddContacts(h, "A", "B", "C", "D");
 
-                EventModuleHandler cancel = OnProgress(() => h.Module.PerformAction(OutlookSupportedKeys.Cancel, h, null));
-                List<string> events;
-                try
-                {
-                    events = h.SyncNow();
-                }
-                finally
-                {
-                    Unhook(cancel);
-                }
+                List<string> events = SyncNowWhileProgress(h, () => h.Module.PerformAction(OutlookSupportedKeys.Cancel, h, null));
                 Assert.Equal(1, ServerContacts());
                 Assert.DoesNotContain(EventKeys.AccountSyncStart + ": Starting Outlook calendar sync...", events);
                 Assert.Equal(Cancelled, events[events.Count - 2]);
                 Assert.StartsWith(LastSync, events.Last());
 
-                EventModuleHandler disconnect = OnProgress(() => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(EventKeys.ConnectionStatus, h,
+                events = SyncNowWhileProgress(h, () => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(EventKeys.ConnectionStatus, h,
                     new ConnectionStatusEventArgs(ConnectionStatus.DISCONNECTED)));
-                try
-                {
-                    events = h.SyncNow();
-                }
-                finally
-                {
-                    Unhook(disconnect);
-                }
                 Assert.Equal(2, ServerContacts());
                 Assert.DoesNotContain(EventKeys.AccountSyncStart + ": Starting Outlook calendar sync...", events);
                 Assert.Contains(Cancelled, events);
 
                 // CONNECTED does not cancel, and a Cancel made while idle is dropped by the next run.
                 h.Module.PerformAction(OutlookSupportedKeys.Cancel, h, null);
-                EventModuleHandler connect = OnProgress(() => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(EventKeys.ConnectionStatus, h,
+                events = SyncNowWhileProgress(h, () => ModuleInfoCollection.DefaultModule.RaiseSupportedEvent(EventKeys.ConnectionStatus, h,
                     new ConnectionStatusEventArgs(ConnectionStatus.CONNECTED)));
-                try
-                {
-                    events = h.SyncNow();
-                }
-                finally
-                {
-                    Unhook(connect);
-                }
                 Assert.Equal(4, ServerContacts());
                 Assert.Contains(EventKeys.AccountSyncStart + ": Starting Outlook calendar sync...", events);
                 Assert.DoesNotContain(Cancelled, events);
