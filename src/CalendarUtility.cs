@@ -427,7 +427,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     participant.Name = recipient.Name;
                     // Response codes 0 and 5 both mean no answer yet; any code not listed leaves
                     // the participant status at its default.
-                    if (recipient.MeetingResponseStatus == 1)
+                    if (recipient.MeetingResponseStatus == 2)
                         participant.Status = ParticipantStatus.Tentative;
                     else if (recipient.MeetingResponseStatus == 0 || recipient.MeetingResponseStatus == 5)
                         participant.Status = ParticipantStatus.NeedsAction;
@@ -435,8 +435,8 @@ namespace PELDEBEX.Client.Outlook.Sync
                         participant.Status = ParticipantStatus.Accepted;
                     else if (recipient.MeetingResponseStatus == 4)
                         participant.Status = ParticipantStatus.Declined;
-                    else if (recipient.MeetingResponseStatus == 2)
-                        participant.Status = ParticipantStatus.Delegated;
+                    else if (recipient.MeetingResponseStatus == 1)
+                        participant.Status = ParticipantStatus.Accepted;
                     else if (recipient.MeetingResponseStatus == 5)
                         participant.Status = ParticipantStatus.NeedsAction;
                     participants.Add(participant);
@@ -464,7 +464,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             else if (rdoAppointmentItem.MeetingStatus == rdoMeetingStatus.olMeetingCanceled)
                 calendarLong.Calendar.MeetingStatus = MeetingStatus.Canceled;
             else if (rdoAppointmentItem.MeetingStatus == rdoMeetingStatus.olMeetingReceived)
-                calendarLong.Calendar.MeetingStatus = MeetingStatus.Declined;
+                calendarLong.Calendar.MeetingStatus = MeetingStatus.Accepted;
             else if (rdoAppointmentItem.MeetingStatus == rdoMeetingStatus.olNonMeeting)
                 calendarLong.Calendar.MeetingStatus = MeetingStatus.NoMeeting;
 
@@ -556,8 +556,7 @@ namespace PELDEBEX.Client.Outlook.Sync
         /// <summary>
         /// Returns the id of the first category, in the order they are listed, whose name matches a
         /// known label ignoring case. Returns an empty id when there are no categories, no match,
-        /// or the lookup fails. Names are split on commas only, so a space after a comma stays part
-        /// of the next name.
+        /// or the lookup fails. Names are split on commas and trimmed, so "Home, Work" holds "Work".
         /// </summary>
         private static Guid GetLabelId(string categoryNames)
         {
@@ -571,7 +570,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 {
                     foreach (var peldebexLabel in Labels)
                     {
-                        if (peldebexLabel.Name.ToLower() == category.ToLower())
+                        if (peldebexLabel.Name.ToLower() == category.Trim().ToLower())
                         {
                             result = peldebexLabel.Id;
                             break;
@@ -844,9 +843,9 @@ namespace PELDEBEX.Client.Outlook.Sync
                 }
                 else
                 {
-                    rdoItem.MeetingStatus = rdoMeetingStatus.olMeeting;
+                    rdoItem.MeetingStatus = rdoMeetingStatus.olMeetingReceived;
                     rdoItem.Fields["http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/8229000B"] = true;
-                    rdoItem.Fields["http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82180003"] = rdoResponseStatus.olResponseOrganized;
+                    rdoItem.Fields["http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82180003"] = calendarLong.Calendar.MeetingStatus == MeetingStatus.Declined ? rdoResponseStatus.olResponseDeclined : rdoResponseStatus.olResponseAccepted;
                 }
             }
 
@@ -854,8 +853,9 @@ namespace PELDEBEX.Client.Outlook.Sync
         }
 
         /// <summary>
-        /// Returns the name of the category with this id, or an empty string when it is not found
-        /// or the read fails, which clears the item's categories.
+        /// Returns the name of the category with this id, or an empty string when it is not found,
+        /// which clears the item's categories. A failed read is logged and raised, so the item's
+        /// categories are kept.
         /// </summary>
         private static string GetCategory(Guid p)
         {
@@ -866,7 +866,11 @@ namespace PELDEBEX.Client.Outlook.Sync
                 if (category != null)
                     returnVal = category.Name;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                m_logger.Error(String.Format("Failed to read calendar category '{0}'!", p), ex);
+                throw new ApplicationException("Failed to read calendar category!", ex);
+            }
             return returnVal;
         }
 

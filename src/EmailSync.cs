@@ -390,6 +390,7 @@ namespace PELDEBEX.Client.Outlook.Sync
         }
         protected override EmailSyncItem AddOutlookEntityToInfoFlo(OutlookEmailItem entitySrc)
         {
+            EmailMsg emailMsg = null;
             try
             {
                 Guid id = Guid.NewGuid();
@@ -404,7 +405,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     entitySrc.Item.SaveAs(emlPath, rdoSaveAsType.olRFC822_Redemption);
                 }
 
-                EmailMsg emailMsg = new EmailMsg(emlPath);
+                emailMsg = new EmailMsg(emlPath);
                 emailMsg.UserId = Global.Global.LoginUserId;
                 emailMsg.EmailDirection = entitySrc.EmailDirection;
                 emailMsg.OutlookEntryId = entitySrc.Item.EntryID;
@@ -456,6 +457,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             }
             catch (Exception ex)
             {
+                if (emailMsg != null) emailMsg.Dispose();
                 m_logger.Error(string.Format("Failed to add email item to InfoFlo! Id='{0}'", GetIdLog(entitySrc.Id)), ex);
                 throw new ApplicationException("Failed to add email item to InfoFlo!", ex);
             }
@@ -490,6 +492,8 @@ namespace PELDEBEX.Client.Outlook.Sync
                     using (ZipLib zipLib = new ZipLib())
                     {
                         bool ok = zipLib.CompressFiles(fileList, uploadFile);
+                        if (!ok)
+                            throw new ApplicationException("Email files compression failed");
                     }
                     m_logger.DebugFormat("Email files compressed to '{0}'!", uploadFile);
                 }

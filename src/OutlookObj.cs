@@ -57,6 +57,8 @@ namespace PELDEBEX.Client.Outlook.Sync
                 catch (Exception ex)
                 {
                     m_logger.Error(String.Format("Failed to logon to Outlook profile '{0}'!", profile), ex);
+                    // A session that did not log on is dropped, so the next call logs on again.
+                    RdoSession = null;
                     // Our own "profile not found" exception is rethrown unchanged; any other
                     // failure is wrapped in an ApplicationException so callers need only catch
                     // that type.

@@ -349,7 +349,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     {
                         continue;
                     }
-                    if (!Global.Global.IsFinishedLoading || !Global.Global.IsClientConnected)
+                    if (!Global.Global.IsFinishedLoading || !Global.Global.IsClientConnected || Global.Global.IsSyncing)
                     {
                         continue;
                     }

@@ -335,26 +335,29 @@ namespace Tests
             using (ModuleHarness h = new ModuleHarness(start: false))
             {
                 Guid ann = ServerProvider.Server.ContactDB.Insert(null, new ContactLong() { Contact = new PELDEBEX.ServerCluster.Entity.Contact(), EmailAddresses = new[] { new EmailAddress() { Address = "ann@example.com" } } });
-                RDOAppointmentItem meeting = Meeting(h.Calendar, "Plan", "ann@example.com", 3, "bob@example.com", 4, "cy@example.com", 0);
+                RDOAppointmentItem meeting = Meeting(h.Calendar, "Plan", "ann@example.com", 3, "bob@example.com", 4, "cy@example.com", 0, "dee@example.com", 1, "eve@example.com", 2);
                 RDOAppointmentItem invited = Meeting(h.Calendar, "Invited", "dan@example.com", 5);
+                invited.MeetingStatus = rdoMeetingStatus.olMeetingReceived;
                 invited.SenderEmailAddress = "/o=corp/cn=boss";
                 invited.Organizer = "Boss";
                 invited.Save();
 
                 CalendarLong organized = ToServer(meeting);
                 Assert.Equal(new object[] { CalendarType.Meeting, ModuleHarness.UserAddress }, new object[] { organized.Calendar.CalendarType, organized.Calendar.Organizer });
-                Assert.Equal(new[] { "ann@example.com:Accepted", "bob@example.com:Declined", "cy@example.com:NeedsAction" }, organized.Calendar.Participants.Select(p => p.Email + ":" + p.Status));
+                Assert.Equal(new[] { "ann@example.com:Accepted", "bob@example.com:Declined", "cy@example.com:NeedsAction", "dee@example.com:Accepted", "eve@example.com:Tentative" },
+                    organized.Calendar.Participants.Select(p => p.Email + ":" + p.Status));
                 Assert.Equal(new[] { "User:" + PELDEBEX.Client.Global.Global.LoginUserId, "Contact:" + ann }, organized.ItemRelations.Select(r => r.LeftType + ":" + r.LeftId));
                 CalendarLong received = ToServer(invited);
-                Assert.Equal(new object[] { "Boss", "dan@example.com:NeedsAction", 1 },
-                    new object[] { received.Calendar.Organizer, received.Calendar.Participants.Single().Email + ":" + received.Calendar.Participants.Single().Status, received.ItemRelations.Length });
+                Assert.Equal(new object[] { "Boss", "dan@example.com:NeedsAction", 1, MeetingStatus.Accepted },
+                    new object[] { received.Calendar.Organizer, received.Calendar.Participants.Single().Email + ":" + received.Calendar.Participants.Single().Status, received.ItemRelations.Length, received.Calendar.MeetingStatus });
 
                 RDOFolder copies = RDOMailbox.AddFolder(h.Store, "Copies");
                 RDOAppointmentItem organizedBack = ToOutlook(copies, organized);
-                Assert.Equal(new object[] { rdoMeetingStatus.olMeeting, "ann@example.com;bob@example.com;cy@example.com" },
+                Assert.Equal(new object[] { rdoMeetingStatus.olMeeting, "ann@example.com;bob@example.com;cy@example.com;dee@example.com;eve@example.com" },
                     new object[] { organizedBack.MeetingStatus, string.Join(";", organizedBack.Recipients.Cast<RDORecipient>().Select(r => r.Address)) });
                 RDOAppointmentItem receivedBack = ToOutlook(copies, received);
-                Assert.Equal(new object[] { rdoMeetingStatus.olMeeting, 0 }, new object[] { receivedBack.MeetingStatus, receivedBack.Recipients.Count });
+                Assert.Equal(new object[] { rdoMeetingStatus.olMeetingReceived, 0, rdoResponseStatus.olResponseAccepted },
+                    new object[] { receivedBack.MeetingStatus, receivedBack.Recipients.Count, receivedBack.get_Fields("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82180003") });
             }
         }
     }

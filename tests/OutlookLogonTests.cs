@@ -31,6 +31,8 @@ namespace Tests
                 OutlookObj.RdoSession = null;
                 ApplicationException ex = Assert.Throws<ApplicationException>(() => h.Module.LoadConfig(new Account() { Profile = "Nobody" }));
                 Assert.Equal("Failed to find Outlook profile 'Nobody'!", ex.Message);
+                h.Module.LoadConfig(new Account() { Profile = "OUTLOOK" });
+                Assert.NotNull(OutlookObj.RdoSession.Stores.GetStoreFromID(h.Store.EntryID));
             }
         }
 
