@@ -425,18 +425,17 @@ namespace PELDEBEX.Client.Outlook.Sync
                     string recipAddress = recipient.Address;
                     participant.Email = recipAddress;
                     participant.Name = recipient.Name;
-                    // Response codes 0 and 5 both mean no answer yet; any code not listed leaves
-                    // the participant status at its default.
+                    // Response codes 0 and 5 both mean no answer yet, 1 (the organizer) and 3 both
+                    // count as accepted; any code not listed leaves the participant status at its
+                    // default.
                     if (recipient.MeetingResponseStatus == 2)
                         participant.Status = ParticipantStatus.Tentative;
                     else if (recipient.MeetingResponseStatus == 0 || recipient.MeetingResponseStatus == 5)
                         participant.Status = ParticipantStatus.NeedsAction;
-                    else if (recipient.MeetingResponseStatus == 3)
+                    else if (recipient.MeetingResponseStatus == 3 || recipient.MeetingResponseStatus == 1)
                         participant.Status = ParticipantStatus.Accepted;
                     else if (recipient.MeetingResponseStatus == 4)
                         participant.Status = ParticipantStatus.Declined;
-                    else if (recipient.MeetingResponseStatus == 1)
-                        participant.Status = ParticipantStatus.Accepted;
                     else if (recipient.MeetingResponseStatus == 5)
                         participant.Status = ParticipantStatus.NeedsAction;
                     participants.Add(participant);
