@@ -144,7 +144,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     // The store is unwrapped before the folder lookup, and the folder is then read
                     // from that store by its entry id.
                     RDOStore rdoStore = (RDOStore)OutlookObj.RdoSession.Stores.UnwrapStore(OutlookObj.RdoSession.Stores.GetStoreFromID(folder.StoreId));
-                    RDOFolder rdoFolder = rdoStore.GetFolderFromID(folder.EntryId, 17);
+                    RDOFolder rdoFolder = rdoStore.GetFolderFromID(folder.EntryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
                     if (rdoFolder == null)
                     {
@@ -258,7 +258,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             {
                 // The same message lookup is used in DeleteEntityFromOutlook. A lookup failure and
                 // a result that is not an appointment both end in an ApplicationException.
-                rdoAppointmentItem = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, (int)OutlookConstants.olFolderAttachment.olNameToolBar) as RDOAppointmentItem;
+                rdoAppointmentItem = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY) as RDOAppointmentItem;
             }
             catch (Exception ex)
             {
@@ -285,7 +285,7 @@ namespace PELDEBEX.Client.Outlook.Sync
 
             try
             {
-                item = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, (int)OutlookConstants.olFolderAttachment.olNameToolBar) as RDOAppointmentItem;
+                item = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY) as RDOAppointmentItem;
             }
             catch (Exception ex)
             {

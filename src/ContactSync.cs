@@ -158,7 +158,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     var rdoStore = OutlookObj.RdoSession.Stores.UnwrapStore(
                         OutlookObj.RdoSession.Stores.GetStoreFromID(folderRecord.StoreId));
 
-                    var rdoFolder = rdoStore.GetFolderFromID(folderRecord.EntryId, 17ul);
+                    var rdoFolder = rdoStore.GetFolderFromID(folderRecord.EntryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
                     if (rdoFolder == null)
                     {
                         m_logger.ErrorFormat("RDOFolder Path='{0}', Id='{1}' does not exist!", folderRecord.Path,
@@ -407,7 +407,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     rdoContact =
                         (RDOContactItem) OutlookObj.RdoSession.GetMessageFromID(
                             headerOutlook.OutlookEntryId, (string) headerOutlook.OutlookStoreId,
-                            17ul);
+                            MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
                 }
                 catch (Exception ex)
                 {
@@ -634,7 +634,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 var rdoContact =
                     (RDOContactItem) OutlookObj.RdoSession.GetMessageFromID(
                         srcHeader.OutlookEntryId, (string) srcHeader.OutlookStoreId,
-                        17ul);
+                        MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
                 var lastUpdate = BuildContactItem(rdoContact, contactNew, entityDest.CompanyLong);
 
@@ -783,7 +783,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 rdoEntity =
                     OutlookObj.RdoSession.GetMessageFromID(
                         headerSrc.OutlookEntryId, (string) headerSrc.OutlookStoreId,
-                        17ul);
+                        MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
             }
             catch (Exception ex)
             {
@@ -921,7 +921,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 rdoItem =
                     (RDOContactItem) OutlookObj.RdoSession.GetMessageFromID(
                         rdoItem.EntryID, (string) rdoItem.Store.EntryID,
-                        17ul);
+                        MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
                 // Times at or below Constants.SqlMinimumDateTime are clamped to that minimum, so
                 // the header stores a value the server accepts.
@@ -1476,7 +1476,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             // entry is resolved through its entry id to get its SMTPAddress.
             if (type == "EX")
             {
-                var contactId = OutlookObj.RdoSession.GetAddressEntryFromID(entryId, 17ul);
+                var contactId = OutlookObj.RdoSession.GetAddressEntryFromID(entryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
                 return new Email
                            {
                                Address = contactId.SMTPAddress,

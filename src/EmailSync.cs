@@ -95,7 +95,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 {
                     RDOStore rdoStore = OutlookObj.RdoSession.Stores.UnwrapStore(OutlookObj.RdoSession.Stores.GetStoreFromID(folder.StoreId));
                     bool isImap = rdoStore.StoreAccount != null && rdoStore.StoreAccount.AccountType == rdoAccountType.atIMAP;
-                    RDOFolder rdoFolder = rdoStore.GetFolderFromID(folder.EntryId, 17UL);
+                    RDOFolder rdoFolder = rdoStore.GetFolderFromID(folder.EntryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
                     if (rdoFolder == null)
                     {
                         m_logger.ErrorFormat("RDOFolder Path='{0}', Id='{1}' does not exist!", folder.Path, GetIdLog(folder.EntryId));
@@ -562,7 +562,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             Exception e;
             try
             {
-                rdoMail = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, 17UL);
+                rdoMail = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
             }
             catch (Exception ex)
             {

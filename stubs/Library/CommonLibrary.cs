@@ -1,5 +1,5 @@
 // Stand-in for the maker's PELDEBEX.Library.CommonLibrary helper library: timed lock, e-mail
-// direction, HTML text holder and Outlook constants (see README).
+// direction and HTML text holder (see README).
 using System;
 using System.Threading;
 
@@ -53,14 +53,5 @@ namespace PELDEBEX.Library.CommonLibrary
         }
 
         public string Html { get; private set; }
-    }
-
-    public class OutlookConstants
-    {
-        // Flags for RDOSession.GetMessageFromID: 17 = MAPI_BEST_ACCESS | MAPI_MODIFY.
-        public enum olFolderAttachment
-        {
-            olNameToolBar = 17
-        }
     }
 }
