@@ -143,7 +143,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 {
                     // The store is unwrapped before the folder lookup, and the folder is then read
                     // from that store by its entry id.
-                    RDOStore rdoStore = (RDOStore)OutlookObj.RdoSession.Stores.UnwrapStore(OutlookObj.RdoSession.Stores.GetStoreFromID(folder.StoreId));
+                    RDOStore rdoStore = OutlookObj.RdoSession.Stores.UnwrapStore(OutlookObj.RdoSession.Stores.GetStoreFromID(folder.StoreId));
                     RDOFolder rdoFolder = rdoStore.GetFolderFromID(folder.EntryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
                     if (rdoFolder == null)
@@ -152,7 +152,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                         continue;
                     }
 
-                    RDOItems rdoItems = (RDOItems)rdoFolder.Items;
+                    RDOItems rdoItems = rdoFolder.Items;
 
                     // The default folder is remembered here and is the target for every item added
                     // from the server. It stays null if no configured default folder was found, so
@@ -213,15 +213,15 @@ namespace PELDEBEX.Client.Outlook.Sync
                 foreach (CalendarHeaderLong temp in headerDestList)
                 {
                     var selectedList = (from outlookItem in headerSrcList
-                                        where (outlookItem.Id == ((CalendarHeaderLong)temp).OutlookEntryId &&
-                                            outlookItem.OutlookFolderId == ((CalendarHeaderLong)temp).OutlookFolderId &&
-                                            outlookItem.OutlookStoreId == ((CalendarHeaderLong)temp).OutlookStoreId) ||
+                                        where (outlookItem.Id == temp.OutlookEntryId &&
+                                            outlookItem.OutlookFolderId == temp.OutlookFolderId &&
+                                            outlookItem.OutlookStoreId == temp.OutlookStoreId) ||
                                             outlookItem.MessageId == temp.GlobalAppointmentId
                                         select outlookItem);
 
                     if (selectedList.Count() == 1)
                     {
-                        selectedList.First().LastSync = ((CalendarHeaderLong)temp).LastSyncExternal;
+                        selectedList.First().LastSync = temp.LastSyncExternal;
                     }
                 }
             }
@@ -505,7 +505,7 @@ namespace PELDEBEX.Client.Outlook.Sync
         /// </summary>
         internal CalendarLong FindDestItem(OutlookCalendarItem entitySrc)
         {
-            string itemId = ((RDOAppointmentItem)entitySrc.Item).GlobalAppointmentID;
+            string itemId = entitySrc.Item.GlobalAppointmentID;
 
             CalendarLong calendarItemLong = ServerProvider.Server.CalendarDB.GetItemBySyncIds(entitySrc.Id, itemId);
 

@@ -63,7 +63,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 if (color == PELDEBEX.Library.Common.CategoryColor.None)
                     CategoryColor = rdoCategoryColor.olCategoryColorNone;
                 else
-                    CategoryColor = (rdoCategoryColor)(int)color;
+                    CategoryColor = (rdoCategoryColor)color;
             }
             catch
             {

@@ -47,7 +47,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             // The cast to object forces a reference null check, bypassing any overloaded == on
             // CategoryLong. Once CategoryLong is set, the id always comes from the server category
             // and m_id is ignored.
-            get { return (object)CategoryLong == null ? m_id : ((ObjectBase<Category>)CategoryLong.Category).Id; }
+            get { return (object)CategoryLong == null ? m_id : CategoryLong.Category.Id; }
             set
             {
                 // Only the fallback is written; while CategoryLong is set, assigning Id has no

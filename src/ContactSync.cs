@@ -406,7 +406,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 {
                     rdoContact =
                         (RDOContactItem) OutlookObj.RdoSession.GetMessageFromID(
-                            headerOutlook.OutlookEntryId, (string) headerOutlook.OutlookStoreId,
+                            headerOutlook.OutlookEntryId, headerOutlook.OutlookStoreId,
                             MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
                 }
                 catch (Exception ex)
@@ -633,7 +633,7 @@ namespace PELDEBEX.Client.Outlook.Sync
 
                 var rdoContact =
                     (RDOContactItem) OutlookObj.RdoSession.GetMessageFromID(
-                        srcHeader.OutlookEntryId, (string) srcHeader.OutlookStoreId,
+                        srcHeader.OutlookEntryId, srcHeader.OutlookStoreId,
                         MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
                 var lastUpdate = BuildContactItem(rdoContact, contactNew, entityDest.CompanyLong);
@@ -782,7 +782,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             {
                 rdoEntity =
                     OutlookObj.RdoSession.GetMessageFromID(
-                        headerSrc.OutlookEntryId, (string) headerSrc.OutlookStoreId,
+                        headerSrc.OutlookEntryId, headerSrc.OutlookStoreId,
                         MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
             }
             catch (Exception ex)
@@ -920,7 +920,7 @@ namespace PELDEBEX.Client.Outlook.Sync
 
                 rdoItem =
                     (RDOContactItem) OutlookObj.RdoSession.GetMessageFromID(
-                        rdoItem.EntryID, (string) rdoItem.Store.EntryID,
+                        rdoItem.EntryID, rdoItem.Store.EntryID,
                         MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
                 // Times at or below Constants.SqlMinimumDateTime are clamped to that minimum, so

@@ -410,7 +410,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 emailMsg.EmailDirection = entitySrc.EmailDirection;
                 emailMsg.OutlookEntryId = entitySrc.Item.EntryID;
                 emailMsg.OutlookFolderId = ((RDOFolder)entitySrc.Item.Parent).EntryID;
-                emailMsg.OutlookStoreId = ((RDOStore)entitySrc.Item.Store).EntryID;
+                emailMsg.OutlookStoreId = entitySrc.Item.Store.EntryID;
                 // A message with no Message-ID header uses the Outlook EntryID in its place, the
                 // same fallback the header scan applies.
                 if (string.IsNullOrEmpty(emailMsg.MessageId))

@@ -21,12 +21,12 @@ namespace PELDEBEX.Client.Outlook.Sync {
         public RDO.RDOContactItem Item { get; private set; }
 
         public string Id {
-            get { return ((RDO.IRDOContactItem) Item).EntryID; }
+            get { return Item.EntryID; }
         }
 
         public DateTime LastModified {
             // Converted to UTC so the value does not depend on the local time zone.
-            get { return ((RDO.IRDOContactItem) Item).LastModificationTime.ToUniversalTime(); }
+            get { return Item.LastModificationTime.ToUniversalTime(); }
         }
 
         public DateTime LastSync { get; set; }
@@ -39,7 +39,7 @@ namespace PELDEBEX.Client.Outlook.Sync {
                 // Any failure reading the parent folder is logged, and an empty string is returned
                 // instead of throwing.
                 try {
-                    id = ((RDO.IRDOFolder) ((RDO.IRDOContactItem) Item).Parent).EntryID;
+                    id = ((RDO.IRDOFolder) Item.Parent).EntryID;
                 } catch (Exception e) {
                     m_logger.Error("Error on get folder id", e);
                 }
@@ -52,7 +52,7 @@ namespace PELDEBEX.Client.Outlook.Sync {
                 string id = string.Empty;
                 // Same rule as FolderId: on failure, log it and return an empty string.
                 try {
-                    id = ((RDO.IRDOFolder) ((RDO.IRDOContactItem) Item).Parent).StoreID;
+                    id = ((RDO.IRDOFolder) Item.Parent).StoreID;
                 } catch (Exception e) {
                     m_logger.Error("Error on get store id", e);
                 }
@@ -61,7 +61,7 @@ namespace PELDEBEX.Client.Outlook.Sync {
         }
 
         public string DisplayTitle {
-            get { return ((RDO.IRDOContactItem) Item).Subject; }
+            get { return Item.Subject; }
         }
     }
 
@@ -115,7 +115,7 @@ namespace PELDEBEX.Client.Outlook.Sync {
                 // is null.
                 return ReferenceEquals(ContactLong, null)
                     ? m_id
-                    : ((ObjectBase<PELDEBEX.ServerCluster.Entity.Contact>) ContactLong.Contact).Id;
+                    : ContactLong.Contact.Id;
             }
             set { m_id = value; }
         }
