@@ -239,9 +239,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             try
             {
                 //1) Get all calendars folder headers
-                IList<CalendarHeaderLong> headerDestList = ServerProvider.Server.CalendarDB.LoadAllCalendarItemHeaders();
-
-                return headerDestList;
+                return ServerProvider.Server.CalendarDB.LoadAllCalendarItemHeaders();
             }
             catch (Exception ex)
             {
@@ -507,9 +505,7 @@ namespace PELDEBEX.Client.Outlook.Sync
         {
             string itemId = entitySrc.Item.GlobalAppointmentID;
 
-            CalendarLong calendarItemLong = ServerProvider.Server.CalendarDB.GetItemBySyncIds(entitySrc.Id, itemId);
-
-            return calendarItemLong;
+            return ServerProvider.Server.CalendarDB.GetItemBySyncIds(entitySrc.Id, itemId);
         }
 
         #endregion

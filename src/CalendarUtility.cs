@@ -84,18 +84,16 @@ namespace PELDEBEX.Client.Outlook.Sync
             result.StartTime = new DateTime(recPattern.StartTime.Ticks, DateTimeKind.Local);
             result.RecurrenceFrequency = GetRecurrenceType(recPattern.RecurrenceType);
 
-            RDOExceptions ex = recPattern.Exceptions;
-
-            foreach (RDOException exe in ex)
+            foreach (RDOException rdoException in recPattern.Exceptions)
             {
                 // An occurrence that was deleted has no item, so the cast can yield null;
                 // GetCalendarItemLong then returns null and the exception keeps only its deleted
                 // flag and original date.
-                IRDOAppointmentItem exItem = exe.Item as IRDOAppointmentItem;
+                IRDOAppointmentItem exItem = rdoException.Item as IRDOAppointmentItem;
                 RecurrenceException re = new RecurrenceException
                                              {
-                                                 Deleted = exe.Deleted,
-                                                 OriginalDate = exe.OriginalDate,
+                                                 Deleted = rdoException.Deleted,
+                                                 OriginalDate = rdoException.OriginalDate,
                                                  ExceptionItem = GetCalendarItemLong(exItem, false)
                                              };
                 if (re.ExceptionItem != null)
@@ -105,7 +103,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     re.ExceptionItem.Calendar.RecurrenceType = RecurrenceType.PELDEBEXRecurrenceException;
                     // The original date is stored in UTC on the item, while the exception keeps
                     // the value as read from the pattern.
-                    re.ExceptionItem.Calendar.OriginalDate = exe.OriginalDate.ToUniversalTime();
+                    re.ExceptionItem.Calendar.OriginalDate = rdoException.OriginalDate.ToUniversalTime();
                 }
                 result.RecurrenceExceptions.Add(re);
             }
@@ -325,8 +323,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 calendarHeader.LastSyncExternal = rdoAppointmentItem.LastModificationTime.ToUniversalTime();
                 calendarHeader.Type = SyncSourceType.Outlook;
             }
-            CalendarLong returnVal = CommonLib.InstanceOf().UpdateCalendarItem(calendarLong, calendarHeader);
-            return returnVal;
+            return CommonLib.InstanceOf().UpdateCalendarItem(calendarLong, calendarHeader);
         }
 
         /// <summary>
@@ -422,8 +419,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 foreach (RDORecipient recipient in rdoAppointmentItem.Recipients)
                 {
                     var participant = new Participant();
-                    string recipAddress = recipient.Address;
-                    participant.Email = recipAddress;
+                    participant.Email = recipient.Address;
                     participant.Name = recipient.Name;
                     // Response codes 0 and 5 both mean no answer yet, 1 (the organizer) and 3 both
                     // count as accepted; any code not listed leaves the participant status at its

@@ -156,9 +156,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     throw new ApplicationException("RDOCategory is null!");
                 }
 
-                OutlookCategoryItem outlookItem = new OutlookCategoryItem(category);
-
-                return outlookItem;
+                return new OutlookCategoryItem(category);
             }
             catch (Exception ex)
             {
@@ -173,13 +171,11 @@ namespace PELDEBEX.Client.Outlook.Sync
             {
                 CategoryLong category = ServerProvider.Server.CategoryDB.Read(headerDest.Id);
 
-                CategorySyncItem serverItem = new CategorySyncItem()
+                return new CategorySyncItem()
                 {
                     CategoryLong = category,
                     Id = headerDest.Id,
                 };
-
-                return serverItem;
             }
             catch (Exception ex)
             {
@@ -284,7 +280,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             // LastSyncExternal from the Outlook item, so the pair counts as synced at these times.
             categoryHeader = AddOrUpdateCategoryHeader(categoryHeader.Id, entitySrc.Id, categoryHeader.LastModified, entitySrc.LastModified);
 
-            OutlookCategoryHeader headerSrc = new OutlookCategoryHeader()
+            return new OutlookCategoryHeader()
             {
                 Id = entitySrc.Id,
                 OutlookFolderId = string.Empty,
@@ -292,7 +288,6 @@ namespace PELDEBEX.Client.Outlook.Sync
                 LastModified = entitySrc.LastModified,
                 LastSync = entitySrc.LastModified,
             };
-            return headerSrc;
         }
 
         protected override void UpdateOutlookHeader(OutlookCategoryHeader headerSrc, CategoryHeaderLong headerDest, DateTime lastModified)
@@ -366,8 +361,7 @@ namespace PELDEBEX.Client.Outlook.Sync
 
         protected override CategoryHeaderLong AddInfoFloHeader(CategorySyncItem entityDest, OutlookCategoryHeader outlookHeader)
         {
-            CategoryHeaderLong categoryHeader = AddOrUpdateCategoryHeader(entityDest.Id, outlookHeader.OutlookEntryId, entityDest.CategoryLong.Category.ModifiedOn, outlookHeader.LastModified);
-            return categoryHeader;
+            return AddOrUpdateCategoryHeader(entityDest.Id, outlookHeader.OutlookEntryId, entityDest.CategoryLong.Category.ModifiedOn, outlookHeader.LastModified);
         }
 
         protected override DateTime UpdateOutlookEntityToInfoFlo(OutlookCategoryItem entitySrc, CategoryHeaderLong destHeader)
@@ -408,8 +402,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             {
                 try
                 {
-                    bool deleteAllowed = IsDeleteAllowed(categoryHeader.Id);
-                    if (deleteAllowed)
+                    if (IsDeleteAllowed(categoryHeader.Id))
                         Shared.CategoryDB.Delete(this, categoryHeader.Id);
                 }
                 catch (Exception ex)
@@ -426,8 +419,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 
             try
             {
-                bool deleteAllowed = IsDeleteAllowed(headerDest.Id);
-                if (deleteAllowed)
+                if (IsDeleteAllowed(headerDest.Id))
                     ServerProvider.Server.CategoryDB.DeleteCategoryHeaders(headerDest);
             }
             catch (Exception ex)

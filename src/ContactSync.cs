@@ -280,10 +280,8 @@ namespace PELDEBEX.Client.Outlook.Sync
 
         protected override ContactHeaderLong AddInfoFloHeader(ContactSyncItem entityDest, OutlookContactHeader outlookHeader)
         {
-            var temp = AddOrUpdateContactHeaderLong(entityDest.Id, outlookHeader.Id, outlookHeader.OutlookStoreId,
+            return AddOrUpdateContactHeaderLong(entityDest.Id, outlookHeader.Id, outlookHeader.OutlookStoreId,
                 outlookHeader.OutlookFolderId, entityDest.ContactLong.Contact.LastModifiedDate, outlookHeader.LastModified);
-
-            return temp;
         }
 
         protected override void UpdateOutlookHeader(OutlookContactHeader headerSrc, ContactHeaderLong headerDest, DateTime lastModified)
@@ -423,8 +421,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     throw new ApplicationException("RDOContactItem is null!");
                 }
 
-                var item = new OutlookContactItem(rdoContact);
-                return item;
+                return new OutlookContactItem(rdoContact);
             }
             catch (Exception ex)
             {
@@ -455,9 +452,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 if (hasCompany)
                 {
                     var name = outlookContact.CompanyName.Trim();
-                    var companyItem = new CompanyItem {CompanyName = name};
-
-                    var matchedList = Shared.CompanyDB.GetCompaniesFromName(companyItem.CompanyName);
+                    var matchedList = Shared.CompanyDB.GetCompaniesFromName(name);
 
                     // When several companies share the name, the first id returned is reused
                     // instead of creating another company.
@@ -636,9 +631,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                         srcHeader.OutlookEntryId, srcHeader.OutlookStoreId,
                         MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
 
-                var lastUpdate = BuildContactItem(rdoContact, contactNew, entityDest.CompanyLong);
-
-                return lastUpdate;
+                return BuildContactItem(rdoContact, contactNew, entityDest.CompanyLong);
             }
             catch (Exception ex)
             {
@@ -670,9 +663,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 if (hasCompany)
                 {
                     var name = outlookContact.CompanyName.Trim();
-                    var companyItem = new CompanyItem {CompanyName = name};
-
-                    var matchedList = Shared.CompanyDB.GetCompaniesFromName(companyItem.CompanyName);
+                    var matchedList = Shared.CompanyDB.GetCompaniesFromName(name);
 
                     if (matchedList.Count > 0) companyId = matchedList[0];
 
@@ -760,8 +751,7 @@ namespace PELDEBEX.Client.Outlook.Sync
 
                     // The contact is re-read after the update to return the modification time the
                     // server stored.
-                    var temp = Shared.ContactDB.Read(contact.Contact.Id);
-                    lastUpdate = temp.Contact.LastModifiedDate;
+                    lastUpdate = Shared.ContactDB.Read(contact.Contact.Id).Contact.LastModifiedDate;
                 }
 
                 return lastUpdate;
@@ -847,9 +837,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 // CompanyName".
                 var company = companyId == Guid.Empty ? null : ServerProvider.Server.CompanyDB.Read(companyId);
 
-                var sync = new ContactSyncItem {ContactLong = contact, Id = headerInfoFlo.Id, CompanyLong = company};
-
-                return sync;
+                return new ContactSyncItem {ContactLong = contact, Id = headerInfoFlo.Id, CompanyLong = company};
             }
             catch (Exception ex)
             {
@@ -980,47 +968,43 @@ namespace PELDEBEX.Client.Outlook.Sync
             // Pass one fills each slot from its matching label, such as "Email 1:" (the trailing
             // colon is trimmed). Only the first match per slot counts, and later duplicates and
             // unlabelled entries go to the remainder.
-            foreach (var item in contactLong.EmailAddresses)
+            foreach (var email in contactLong.EmailAddresses)
             {
-                var temp = item;
-
-                if (string.IsNullOrEmpty(temp.Label))
+                if (string.IsNullOrEmpty(email.Label))
                 {
-                    remainder.Add(temp);
+                    remainder.Add(email);
                     continue;
                 }
 
-                if (temp.Label.TrimEnd(':').Equals("Email 1", StringComparison.CurrentCultureIgnoreCase) && !set1)
+                if (email.Label.TrimEnd(':').Equals("Email 1", StringComparison.CurrentCultureIgnoreCase) && !set1)
                 {
-                    rdoItem.Email1Address = temp.Address;
+                    rdoItem.Email1Address = email.Address;
                     set1 = true;
                 }
-                else if (temp.Label.TrimEnd(':').Equals("Email 2", StringComparison.CurrentCultureIgnoreCase) && !set2)
+                else if (email.Label.TrimEnd(':').Equals("Email 2", StringComparison.CurrentCultureIgnoreCase) && !set2)
                 {
-                    rdoItem.Email2Address = temp.Address;
+                    rdoItem.Email2Address = email.Address;
                     set2 = true;
                 }
-                else if (temp.Label.TrimEnd(':').Equals("Email 3", StringComparison.CurrentCultureIgnoreCase) && !set3)
+                else if (email.Label.TrimEnd(':').Equals("Email 3", StringComparison.CurrentCultureIgnoreCase) && !set3)
                 {
-                    rdoItem.Email3Address = temp.Address;
+                    rdoItem.Email3Address = email.Address;
                     set3 = true;
                 }
                 else
                 {
-                    remainder.Add(temp);
+                    remainder.Add(email);
                 }
             }
 
             // Pass two puts the remainder into whichever slots are still empty, in order 1, 2, 3.
             // Anything beyond three addresses is dropped. Example: labels "Email 2:", none, none
             // fill slot 2, then slot 1, then slot 3.
-            foreach (var item in remainder)
+            foreach (var email in remainder)
             {
-                var temp = item;
-
-                if (string.IsNullOrEmpty(rdoItem.Email1Address)) rdoItem.Email1Address = temp.Address;
-                else if (string.IsNullOrEmpty(rdoItem.Email2Address)) rdoItem.Email2Address = temp.Address;
-                else if (string.IsNullOrEmpty(rdoItem.Email3Address)) rdoItem.Email3Address = temp.Address;
+                if (string.IsNullOrEmpty(rdoItem.Email1Address)) rdoItem.Email1Address = email.Address;
+                else if (string.IsNullOrEmpty(rdoItem.Email2Address)) rdoItem.Email2Address = email.Address;
+                else if (string.IsNullOrEmpty(rdoItem.Email3Address)) rdoItem.Email3Address = email.Address;
             }
         }
 
@@ -1063,111 +1047,109 @@ namespace PELDEBEX.Client.Outlook.Sync
             // first matching number.
             foreach (var phone in peldebexContact.PhoneNumbers)
             {
-                var phoneDeref = phone;
-
-                if (string.IsNullOrEmpty(phoneDeref.Label))
+                if (string.IsNullOrEmpty(phone.Label))
                 {
-                    remainder.Add(phoneDeref);
+                    remainder.Add(phone);
                     continue;
                 }
 
-                if (phoneDeref.Label.TrimEnd(':').Equals("Assistant", StringComparison.CurrentCultureIgnoreCase) &&
+                if (phone.Label.TrimEnd(':').Equals("Assistant", StringComparison.CurrentCultureIgnoreCase) &&
                     !set1)
                 {
-                    rdoItem.AssistantTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.AssistantTelephoneNumber = phone.ToString();
                     set1 = true;
                 }
                 else if (
-                    (phoneDeref.Label.TrimEnd(':').Equals("Business", StringComparison.CurrentCultureIgnoreCase) ||
-                     phoneDeref.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !set2)
+                    (phone.Label.TrimEnd(':').Equals("Business", StringComparison.CurrentCultureIgnoreCase) ||
+                     phone.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !set2)
                 {
-                    rdoItem.BusinessTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.BusinessTelephoneNumber = phone.ToString();
                     set2 = true;
                 }
                 else if (
-                    (phoneDeref.Label.TrimEnd(':').Equals("Business 2", StringComparison.CurrentCultureIgnoreCase) ||
-                     phoneDeref.Label.TrimEnd(':').Equals("Work 2", StringComparison.CurrentCultureIgnoreCase)) && !set3)
+                    (phone.Label.TrimEnd(':').Equals("Business 2", StringComparison.CurrentCultureIgnoreCase) ||
+                     phone.Label.TrimEnd(':').Equals("Work 2", StringComparison.CurrentCultureIgnoreCase)) && !set3)
                 {
-                    rdoItem.Business2TelephoneNumber = phoneDeref.ToString();
+                    rdoItem.Business2TelephoneNumber = phone.ToString();
                     set3 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Business Fax", StringComparison.CurrentCultureIgnoreCase) &&
+                else if (phone.Label.TrimEnd(':').Equals("Business Fax", StringComparison.CurrentCultureIgnoreCase) &&
                          !set4)
                 {
-                    rdoItem.BusinessFaxNumber = phoneDeref.ToString();
+                    rdoItem.BusinessFaxNumber = phone.ToString();
                     set4 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Car", StringComparison.CurrentCultureIgnoreCase) && !set5)
+                else if (phone.Label.TrimEnd(':').Equals("Car", StringComparison.CurrentCultureIgnoreCase) && !set5)
                 {
-                    rdoItem.CarTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.CarTelephoneNumber = phone.ToString();
                     set5 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !set6)
+                else if (phone.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !set6)
                 {
-                    rdoItem.HomeTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.HomeTelephoneNumber = phone.ToString();
                     set6 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Home 2", StringComparison.CurrentCultureIgnoreCase) && !set7)
+                else if (phone.Label.TrimEnd(':').Equals("Home 2", StringComparison.CurrentCultureIgnoreCase) && !set7)
                 {
-                    rdoItem.Home2TelephoneNumber = phoneDeref.ToString();
+                    rdoItem.Home2TelephoneNumber = phone.ToString();
                     set7 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Home Fax", StringComparison.CurrentCultureIgnoreCase) &&
+                else if (phone.Label.TrimEnd(':').Equals("Home Fax", StringComparison.CurrentCultureIgnoreCase) &&
                          !set8)
                 {
-                    rdoItem.HomeFaxNumber = phoneDeref.ToString();
+                    rdoItem.HomeFaxNumber = phone.ToString();
                     set8 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("ISDN", StringComparison.CurrentCultureIgnoreCase) && !set9)
+                else if (phone.Label.TrimEnd(':').Equals("ISDN", StringComparison.CurrentCultureIgnoreCase) && !set9)
                 {
-                    rdoItem.ISDNNumber = phoneDeref.ToString();
+                    rdoItem.ISDNNumber = phone.ToString();
                     set9 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Mobile", StringComparison.CurrentCultureIgnoreCase) &&
+                else if (phone.Label.TrimEnd(':').Equals("Mobile", StringComparison.CurrentCultureIgnoreCase) &&
                          !set10)
                 {
-                    rdoItem.MobileTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.MobileTelephoneNumber = phone.ToString();
                     set10 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !set11)
+                else if (phone.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !set11)
                 {
-                    rdoItem.OtherTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.OtherTelephoneNumber = phone.ToString();
                     set11 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Other Fax", StringComparison.CurrentCultureIgnoreCase) && !set12)
+                else if (phone.Label.TrimEnd(':').Equals("Other Fax", StringComparison.CurrentCultureIgnoreCase) && !set12)
                 {
-                    rdoItem.OtherFaxNumber = phoneDeref.ToString();
+                    rdoItem.OtherFaxNumber = phone.ToString();
                     set12 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Pager", StringComparison.CurrentCultureIgnoreCase) && !set13)
+                else if (phone.Label.TrimEnd(':').Equals("Pager", StringComparison.CurrentCultureIgnoreCase) && !set13)
                 {
-                    rdoItem.PagerNumber = phoneDeref.ToString();
+                    rdoItem.PagerNumber = phone.ToString();
                     set13 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Primary", StringComparison.CurrentCultureIgnoreCase) &&
+                else if (phone.Label.TrimEnd(':').Equals("Primary", StringComparison.CurrentCultureIgnoreCase) &&
                          !set14)
                 {
-                    rdoItem.PrimaryTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.PrimaryTelephoneNumber = phone.ToString();
                     set14 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Radio", StringComparison.CurrentCultureIgnoreCase) && !set15)
+                else if (phone.Label.TrimEnd(':').Equals("Radio", StringComparison.CurrentCultureIgnoreCase) && !set15)
                 {
-                    rdoItem.RadioTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.RadioTelephoneNumber = phone.ToString();
                     set15 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("Telex", StringComparison.CurrentCultureIgnoreCase) && !set16)
+                else if (phone.Label.TrimEnd(':').Equals("Telex", StringComparison.CurrentCultureIgnoreCase) && !set16)
                 {
-                    rdoItem.TelexNumber = phoneDeref.ToString();
+                    rdoItem.TelexNumber = phone.ToString();
                     set16 = true;
                 }
-                else if (phoneDeref.Label.TrimEnd(':').Equals("TTY/TDD", StringComparison.CurrentCultureIgnoreCase) && !set17)
+                else if (phone.Label.TrimEnd(':').Equals("TTY/TDD", StringComparison.CurrentCultureIgnoreCase) && !set17)
                 {
-                    rdoItem.TTYTDDTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.TTYTDDTelephoneNumber = phone.ToString();
                     set17 = true;
                 }
                 else
                 {
-                    remainder.Add(phoneDeref);
+                    remainder.Add(phone);
                 }
             }
 
@@ -1175,16 +1157,14 @@ namespace PELDEBEX.Client.Outlook.Sync
             // that order. Once those four are full, the rest are dropped.
             foreach (var phone in remainder)
             {
-                var phoneDeref = phone;
-
                 if (string.IsNullOrEmpty(rdoItem.BusinessTelephoneNumber))
-                    rdoItem.BusinessTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.BusinessTelephoneNumber = phone.ToString();
                 else if (string.IsNullOrEmpty(rdoItem.Business2TelephoneNumber))
-                    rdoItem.Business2TelephoneNumber = phoneDeref.ToString();
+                    rdoItem.Business2TelephoneNumber = phone.ToString();
                 else if (string.IsNullOrEmpty(rdoItem.HomeTelephoneNumber))
-                    rdoItem.HomeTelephoneNumber = phoneDeref.ToString();
+                    rdoItem.HomeTelephoneNumber = phone.ToString();
                 else if (string.IsNullOrEmpty(rdoItem.Home2TelephoneNumber))
-                    rdoItem.Home2TelephoneNumber = phoneDeref.ToString();
+                    rdoItem.Home2TelephoneNumber = phone.ToString();
             }
         }
 
@@ -1201,106 +1181,102 @@ namespace PELDEBEX.Client.Outlook.Sync
             var set3 = false; //Other
             var set4 = false; //Mailing
 
-            foreach (var item in peldebexContact.PostAddresses)
+            foreach (var address in peldebexContact.PostAddresses)
             {
-                var temp = item;
-
-                if (string.IsNullOrEmpty(temp.Label))
+                if (string.IsNullOrEmpty(address.Label))
                 {
-                    remainder.Add(temp);
+                    remainder.Add(address);
                     continue;
                 }
 
                 // Labels "Business" and "Work" both go to the business address, matching the
                 // labels GetPostAddresses and the company merge produce.
-                if ((temp.Label.TrimEnd(':').Equals("Business", StringComparison.CurrentCultureIgnoreCase) ||
-                     temp.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !set1)
+                if ((address.Label.TrimEnd(':').Equals("Business", StringComparison.CurrentCultureIgnoreCase) ||
+                     address.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !set1)
                 {
-                    rdoItem.BusinessAddressCity = temp.City;
-                    rdoItem.BusinessAddressState = temp.Province;
-                    rdoItem.BusinessAddressCountry = temp.Country;
-                    rdoItem.BusinessAddressPostalCode = temp.PostalCode;
-                    rdoItem.BusinessAddressStreet = temp.Street;
-                    rdoItem.BusinessAddressPostOfficeBox = temp.Additional;
+                    rdoItem.BusinessAddressCity = address.City;
+                    rdoItem.BusinessAddressState = address.Province;
+                    rdoItem.BusinessAddressCountry = address.Country;
+                    rdoItem.BusinessAddressPostalCode = address.PostalCode;
+                    rdoItem.BusinessAddressStreet = address.Street;
+                    rdoItem.BusinessAddressPostOfficeBox = address.Additional;
                     set1 = true;
                 }
-                else if (temp.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !set2)
+                else if (address.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !set2)
                 {
-                    rdoItem.HomeAddressCity = temp.City;
-                    rdoItem.HomeAddressState = temp.Province;
-                    rdoItem.HomeAddressCountry = temp.Country;
-                    rdoItem.HomeAddressPostalCode = temp.PostalCode;
-                    rdoItem.HomeAddressStreet = temp.Street;
-                    rdoItem.HomeAddressPostOfficeBox = temp.Additional;
+                    rdoItem.HomeAddressCity = address.City;
+                    rdoItem.HomeAddressState = address.Province;
+                    rdoItem.HomeAddressCountry = address.Country;
+                    rdoItem.HomeAddressPostalCode = address.PostalCode;
+                    rdoItem.HomeAddressStreet = address.Street;
+                    rdoItem.HomeAddressPostOfficeBox = address.Additional;
                     set2 = true;
                 }
-                else if (temp.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !set3)
+                else if (address.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !set3)
                 {
-                    rdoItem.OtherAddressCity = temp.City;
-                    rdoItem.OtherAddressState = temp.Province;
-                    rdoItem.OtherAddressCountry = temp.Country;
-                    rdoItem.OtherAddressPostalCode = temp.PostalCode;
-                    rdoItem.OtherAddressStreet = temp.Street;
-                    rdoItem.OtherAddressPostOfficeBox = temp.Additional;
+                    rdoItem.OtherAddressCity = address.City;
+                    rdoItem.OtherAddressState = address.Province;
+                    rdoItem.OtherAddressCountry = address.Country;
+                    rdoItem.OtherAddressPostalCode = address.PostalCode;
+                    rdoItem.OtherAddressStreet = address.Street;
+                    rdoItem.OtherAddressPostOfficeBox = address.Additional;
                     set3 = true;
                 }
-                else if (temp.Label.TrimEnd(':').Equals("Mailing", StringComparison.CurrentCultureIgnoreCase) && !set4)
+                else if (address.Label.TrimEnd(':').Equals("Mailing", StringComparison.CurrentCultureIgnoreCase) && !set4)
                 {
-                    rdoItem.MailingAddressCity = temp.City;
-                    rdoItem.MailingAddressState = temp.Province;
-                    rdoItem.MailingAddressCountry = temp.Country;
-                    rdoItem.MailingAddressPostalCode = temp.PostalCode;
-                    rdoItem.MailingAddressStreet = temp.Street;
-                    rdoItem.MailingAddressPostOfficeBox = temp.Additional;
+                    rdoItem.MailingAddressCity = address.City;
+                    rdoItem.MailingAddressState = address.Province;
+                    rdoItem.MailingAddressCountry = address.Country;
+                    rdoItem.MailingAddressPostalCode = address.PostalCode;
+                    rdoItem.MailingAddressStreet = address.Street;
+                    rdoItem.MailingAddressPostOfficeBox = address.Additional;
                     set4 = true;
                 }
                 else
                 {
-                    remainder.Add(temp);
+                    remainder.Add(address);
                 }
             }
 
             // Unmatched addresses fill Business, Home, Mailing and then Other, judged by whether
             // the composite address is still empty. Any fifth or later address is dropped.
-            foreach (var item in remainder)
+            foreach (var address in remainder)
             {
-                var temp = item;
-
                 if (string.IsNullOrEmpty(rdoItem.BusinessAddress))
                 {
-                    rdoItem.BusinessAddressCity = temp.City;
-                    rdoItem.BusinessAddressState = temp.Province;
-                    rdoItem.BusinessAddressCountry = temp.Country;
-                    rdoItem.BusinessAddressPostalCode = temp.PostalCode;
-                    rdoItem.BusinessAddressStreet = temp.Street;
-                    rdoItem.BusinessAddressPostOfficeBox = temp.Additional;
+                    rdoItem.BusinessAddressCity = address.City;
+                    rdoItem.BusinessAddressState = address.Province;
+                    rdoItem.BusinessAddressCountry = address.Country;
+                    rdoItem.BusinessAddressPostalCode = address.PostalCode;
+                    rdoItem.BusinessAddressStreet = address.Street;
+                    rdoItem.BusinessAddressPostOfficeBox = address.Additional;
                 }
                 else if (string.IsNullOrEmpty(rdoItem.HomeAddress))
                 {
-                    rdoItem.HomeAddressCity = temp.City;
-                    rdoItem.HomeAddressState = temp.Province;
-                    rdoItem.HomeAddressCountry = temp.Country;
-                    rdoItem.HomeAddressPostalCode = temp.PostalCode;
-                    rdoItem.HomeAddressStreet = temp.Street;
-                    rdoItem.HomeAddressPostOfficeBox = temp.Additional;
+                    rdoItem.HomeAddressCity = address.City;
+                    rdoItem.HomeAddressState = address.Province;
+                    rdoItem.HomeAddressCountry = address.Country;
+                    rdoItem.HomeAddressPostalCode = address.PostalCode;
+                    rdoItem.HomeAddressStreet = address.Street;
+                    rdoItem.HomeAddressPostOfficeBox = address.Additional;
                 }
                 else if (string.IsNullOrEmpty(rdoItem.MailingAddress))
                 {
-                    rdoItem.MailingAddressCity = temp.City;
-                    rdoItem.MailingAddressState = temp.Province;
-                    rdoItem.MailingAddressCountry = temp.Country;
-                    rdoItem.MailingAddressPostalCode = temp.PostalCode;
-                    rdoItem.MailingAddressStreet = temp.Street;
-                    rdoItem.MailingAddressPostOfficeBox = temp.Additional;
+                    rdoItem.MailingAddressCity = address.City;
+                    rdoItem.MailingAddressState = address.Province;
+                    rdoItem.MailingAddressCountry = address.Country;
+                    rdoItem.MailingAddressPostalCode = address.PostalCode;
+                    rdoItem.MailingAddressStreet = address.Street;
+                    rdoItem.MailingAddressPostOfficeBox = address.Additional;
                 }
                 else if (string.IsNullOrEmpty(rdoItem.OtherAddress))
                 {
-                    rdoItem.OtherAddressCity = temp.City;
-                    rdoItem.OtherAddressState = temp.Province;
-                    rdoItem.OtherAddressCountry = temp.Country;
-                    rdoItem.OtherAddressPostalCode = temp.PostalCode;
-                    rdoItem.OtherAddressStreet = temp.Street;
-                    rdoItem.OtherAddressPostOfficeBox = temp.Additional;
+                    rdoItem.OtherAddressCity = address.City;
+                    rdoItem.OtherAddressState = address.Province;
+                    rdoItem.OtherAddressCountry = address.Country;
+                    rdoItem.OtherAddressPostalCode = address.PostalCode;
+                    rdoItem.OtherAddressStreet = address.Street;
+                    rdoItem.OtherAddressPostOfficeBox = address.Additional;
                 }
             }
         }

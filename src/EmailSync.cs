@@ -321,19 +321,17 @@ namespace PELDEBEX.Client.Outlook.Sync
                     break;
                 }
             }
-            OutlookEmailItem olookItem = new OutlookEmailItem(rdoMail, direction);
-            return olookItem;
+            return new OutlookEmailItem(rdoMail, direction);
         }
         protected override EmailSyncItem LoadEntityFromInfoFlo(EmailHeaderLong headerDest)
         {
             try
             {
                 var emailItem = ServerProvider.Server.EmailDB.Read(headerDest.Id, true, false);  
-                EmailSyncItem emailItemSync = new EmailSyncItem()
+                return new EmailSyncItem()
                 {
                     EmailLong = emailItem
                 };
-                return emailItemSync;
             }
             catch (Exception ex)
             {
@@ -396,7 +394,6 @@ namespace PELDEBEX.Client.Outlook.Sync
                 Guid id = Guid.NewGuid();
                 string emlPath = Path.Combine(Global.Global.TempPath, string.Format("{0}.eml", id));
                 
-                string body = entitySrc.Item.Body;
                 entitySrc.Item.SaveAs(emlPath, rdoSaveAsType.olRFC822_Outlook);
                 // Some items save to an empty file with the Outlook RFC822 format. In that case
                 // the file is written again with the Redemption format.
@@ -449,11 +446,10 @@ namespace PELDEBEX.Client.Outlook.Sync
                 {
                     UploadEmailFiles();
                 } 
-                EmailSyncItem itemDest = new EmailSyncItem()
+                return new EmailSyncItem()
                 {
                     DisplayTitle = entitySrc.DisplayTitle
                 }; 
-                return itemDest;
             }
             catch (Exception ex)
             {
@@ -559,16 +555,14 @@ namespace PELDEBEX.Client.Outlook.Sync
         protected override void DeleteEntityFromOutlook(OutlookEmailHeader headerSrc, EmailHeaderLong headerDest)
         {
             RDOMail rdoMail;
-            Exception e;
             try
             {
                 rdoMail = OutlookObj.RdoSession.GetMessageFromID(headerSrc.OutlookEntryId, headerSrc.OutlookStoreId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
             }
             catch (Exception ex)
             {
-                e = ex;
-                m_logger.Error(String.Format("Failed to fetch RdoMail from Outlook store! {0}", GetHeaderSrcLog(headerSrc)), e);
-                throw new ApplicationException("Failed to fetch RdoMail from Outlook store!", e);
+                m_logger.Error(String.Format("Failed to fetch RdoMail from Outlook store! {0}", GetHeaderSrcLog(headerSrc)), ex);
+                throw new ApplicationException("Failed to fetch RdoMail from Outlook store!", ex);
             }
             if (rdoMail == null)
             {
@@ -581,9 +575,8 @@ namespace PELDEBEX.Client.Outlook.Sync
             }
             catch (Exception ex)
             {
-                e = ex;
-                m_logger.Error(String.Format("Failed to delete RdoMail from Outlook store! {0}", GetHeaderSrcLog(headerSrc)), e);
-                throw new ApplicationException("Failed to delete RdoMail from Outlook store!", e);
+                m_logger.Error(String.Format("Failed to delete RdoMail from Outlook store! {0}", GetHeaderSrcLog(headerSrc)), ex);
+                throw new ApplicationException("Failed to delete RdoMail from Outlook store!", ex);
             }
         } 
         /// <summary>

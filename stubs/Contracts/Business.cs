@@ -4,11 +4,6 @@ namespace PELDEBEX.Client.Framework.Business
     using System;
     using PELDEBEX.ServerCluster.Common;
 
-    public class CompanyItem
-    {
-        public string CompanyName { get; set; }
-    }
-
     public class CategoryItem
     {
         public Guid CategoryId { get; set; }
