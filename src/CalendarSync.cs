@@ -210,18 +210,18 @@ namespace PELDEBEX.Client.Outlook.Sync
                 }
 
                 //update LastSync for srcList
-                foreach (CalendarHeaderLong temp in headerDestList)
+                foreach (CalendarHeaderLong headerDest in headerDestList)
                 {
                     var selectedList = (from outlookItem in headerSrcList
-                                        where (outlookItem.Id == temp.OutlookEntryId &&
-                                            outlookItem.OutlookFolderId == temp.OutlookFolderId &&
-                                            outlookItem.OutlookStoreId == temp.OutlookStoreId) ||
-                                            outlookItem.MessageId == temp.GlobalAppointmentId
+                                        where (outlookItem.Id == headerDest.OutlookEntryId &&
+                                            outlookItem.OutlookFolderId == headerDest.OutlookFolderId &&
+                                            outlookItem.OutlookStoreId == headerDest.OutlookStoreId) ||
+                                            outlookItem.MessageId == headerDest.GlobalAppointmentId
                                         select outlookItem);
 
                     if (selectedList.Count() == 1)
                     {
-                        selectedList.First().LastSync = temp.LastSyncExternal;
+                        selectedList.First().LastSync = headerDest.LastSyncExternal;
                     }
                 }
             }
@@ -342,14 +342,14 @@ namespace PELDEBEX.Client.Outlook.Sync
             {
                 CalendarLong addedCalendar = CalendarUtility.AddCalendarItemLong(entitySrc.Item, m_rdoFolderDefault.EntryID, m_rdoFolderDefault.StoreID);
 
-                IModule model = ModuleInfoCollection.InstanceOf()["Calendar.Main.Modules.Storage"].PrimaryModule;
-                ParameterEventArgs<Guid> args = (ParameterEventArgs<Guid>)model.PerformAction("Calendar.Main.SupportedKeys.GetUserId", this, null);
+                IModule module = ModuleInfoCollection.InstanceOf()["Calendar.Main.Modules.Storage"].PrimaryModule;
+                ParameterEventArgs<Guid> args = (ParameterEventArgs<Guid>)module.PerformAction("Calendar.Main.SupportedKeys.GetUserId", this, null);
 
                 // The open calendar view is refreshed only when it shows the logged-in user's
                 // calendar.
                 if (args.Value == Global.Global.LoginUserId)
                 {
-                    model.PerformAction("Calendar.Main.SupportedKeys.SyncRefreshCalendarItemInGUI", this, new ParameterEventArgs<CalendarLong>(addedCalendar));
+                    module.PerformAction("Calendar.Main.SupportedKeys.SyncRefreshCalendarItemInGUI", this, new ParameterEventArgs<CalendarLong>(addedCalendar));
                 }
 
                 return (addedCalendar != null && addedCalendar.Calendar != null && addedCalendar.Calendar.Id != Guid.Empty) ? new CalendarSyncItem() { calendarLong = addedCalendar } : null;
@@ -368,12 +368,12 @@ namespace PELDEBEX.Client.Outlook.Sync
                 CalendarLong destItem = ServerProvider.Server.CalendarDB.Read(headerDest.Id, true);
                 CalendarLong modifiedCalendar = CalendarUtility.UpdateCalendarItemLong(entitySrc.Item, destItem, headerDest);
 
-                IModule model = ModuleInfoCollection.InstanceOf()["Calendar.Main.Modules.Storage"].PrimaryModule;
-                ParameterEventArgs<Guid> args = (ParameterEventArgs<Guid>)model.PerformAction("Calendar.Main.SupportedKeys.GetUserId", this, null);
+                IModule module = ModuleInfoCollection.InstanceOf()["Calendar.Main.Modules.Storage"].PrimaryModule;
+                ParameterEventArgs<Guid> args = (ParameterEventArgs<Guid>)module.PerformAction("Calendar.Main.SupportedKeys.GetUserId", this, null);
 
                 if (args.Value == Global.Global.LoginUserId)
                 {
-                    model.PerformAction("Calendar.Main.SupportedKeys.SyncRefreshCalendarItemInGUI", this, new ParameterEventArgs<CalendarLong>(modifiedCalendar));
+                    module.PerformAction("Calendar.Main.SupportedKeys.SyncRefreshCalendarItemInGUI", this, new ParameterEventArgs<CalendarLong>(modifiedCalendar));
                 }
 
                 // The server's ModifiedOn is returned as read before the update, not the time of
@@ -423,12 +423,12 @@ namespace PELDEBEX.Client.Outlook.Sync
                 // The view is updated only for server items that were not already marked deleted.
                 if (!calendarHeader.IsDeleted)
                 {
-                    IModule model = ModuleInfoCollection.InstanceOf()["Calendar.Main.Modules.Storage"].PrimaryModule;
-                    ParameterEventArgs<Guid> args = (ParameterEventArgs<Guid>)model.PerformAction("Calendar.Main.SupportedKeys.GetUserId", this, null);
+                    IModule module = ModuleInfoCollection.InstanceOf()["Calendar.Main.Modules.Storage"].PrimaryModule;
+                    ParameterEventArgs<Guid> args = (ParameterEventArgs<Guid>)module.PerformAction("Calendar.Main.SupportedKeys.GetUserId", this, null);
 
                     if (args.Value == Global.Global.LoginUserId)
                     {
-                        model.PerformAction("Calendar.Main.SupportedKeys.RemoveCalendarItemFromGUI", this, new ParameterEventArgs<Guid>(calendarHeader.Id));
+                        module.PerformAction("Calendar.Main.SupportedKeys.RemoveCalendarItemFromGUI", this, new ParameterEventArgs<Guid>(calendarHeader.Id));
                     }
                 }
             }

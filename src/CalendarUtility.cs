@@ -852,18 +852,18 @@ namespace PELDEBEX.Client.Outlook.Sync
         /// which clears the item's categories. A failed read is logged and raised, so the item's
         /// categories are kept.
         /// </summary>
-        private static string GetCategory(Guid p)
+        private static string GetCategory(Guid categoryId)
         {
             var returnVal = string.Empty;
             try
             {
-                CalendarCategory category = ServerProvider.Server.CalendarCategoryDB.Read(p);
+                CalendarCategory category = ServerProvider.Server.CalendarCategoryDB.Read(categoryId);
                 if (category != null)
                     returnVal = category.Name;
             }
             catch (Exception ex)
             {
-                m_logger.Error(String.Format("Failed to read calendar category '{0}'!", p), ex);
+                m_logger.Error(String.Format("Failed to read calendar category '{0}'!", categoryId), ex);
                 throw new ApplicationException("Failed to read calendar category!", ex);
             }
             return returnVal;

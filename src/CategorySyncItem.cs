@@ -10,7 +10,7 @@ namespace PELDEBEX.Client.Outlook.Sync
         /// <summary>
         /// The field used internally by the class to store the client-class-wrapper, CategoryLong
         /// </summary>
-        CategoryLong l;
+        CategoryLong m_categoryLong;
 
         /// <summary>
         /// Gets or sets the server entity category. This object wraps the actual server
@@ -18,8 +18,8 @@ namespace PELDEBEX.Client.Outlook.Sync
         /// </summary>
         public CategoryLong CategoryLong
         {
-            get { return l; }
-            set { l = value; }
+            get { return m_categoryLong; }
+            set { m_categoryLong = value; }
         }
 
         /// <summary>

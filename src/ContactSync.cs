@@ -118,7 +118,7 @@ namespace PELDEBEX.Client.Outlook.Sync
         protected override void GetOutlookAndInfoFloHeaders(out IList<OutlookContactHeader> outlookItemHeaders,
             out IList<ContactHeaderLong> contactHeaders)
         {
-            Dictionary<string, ContactHeaderLong> temp;
+            Dictionary<string, ContactHeaderLong> contactHeadersDic;
 
             // Load contact headers from InfoFlo server
             try
@@ -128,16 +128,16 @@ namespace PELDEBEX.Client.Outlook.Sync
                 // Indexes server headers by Outlook entry id for the Outlook scan below. Headers
                 // with no entry id are left out, and on a duplicate id the first header loaded
                 // wins.
-                temp = new Dictionary<string, ContactHeaderLong>();
-                foreach (var c in contactHeaders)
+                contactHeadersDic = new Dictionary<string, ContactHeaderLong>();
+                foreach (var contactHeader in contactHeaders)
                 {
-                    if (string.IsNullOrEmpty(c.OutlookEntryId)) continue;
-                    if (temp.ContainsKey(c.OutlookEntryId))
+                    if (string.IsNullOrEmpty(contactHeader.OutlookEntryId)) continue;
+                    if (contactHeadersDic.ContainsKey(contactHeader.OutlookEntryId))
                     {
                         continue;
                     }
 
-                    temp.Add(c.OutlookEntryId, c);
+                    contactHeadersDic.Add(contactHeader.OutlookEntryId, contactHeader);
                 }
             }
             catch (Exception ex)
@@ -231,11 +231,11 @@ namespace PELDEBEX.Client.Outlook.Sync
                                 header.EmailAddresses.Add((string) records.Fields["Email3Address"].Value);
                             }
 
-                            ContactHeaderLong tempLong;
-                            // TryGetValue leaves tempLong null when the entry is not linked on the
-                            // server, so LastSync keeps its default for items never synced.
-                            temp.TryGetValue(header.Id, out tempLong);
-                            if (tempLong != null) header.LastSync = tempLong.LastSyncExternal;
+                            ContactHeaderLong contactHeader;
+                            // TryGetValue leaves contactHeader null when the entry is not linked on
+                            // the server, so LastSync keeps its default for items never synced.
+                            contactHeadersDic.TryGetValue(header.Id, out contactHeader);
+                            if (contactHeader != null) header.LastSync = contactHeader.LastSyncExternal;
 
                             outlookItemHeaders.Add(header);
                         }
@@ -316,11 +316,11 @@ namespace PELDEBEX.Client.Outlook.Sync
             m_logger.DebugFormat("DeleteContactHeaderLong: {0}", GetHeaderSrcLog(headerSrc));
 
             // Deletes by Outlook entry id alone, since the Outlook side has no server contact id.
-            var temp = new ContactHeaderLong {OutlookEntryId = headerSrc.Id};
+            var contactHeaderLong = new ContactHeaderLong {OutlookEntryId = headerSrc.Id};
 
             try
             {
-                ServerProvider.Server.ContactDB.DeleteContactHeaders(temp);
+                ServerProvider.Server.ContactDB.DeleteContactHeaders(contactHeaderLong);
             }
             catch (Exception ex)
             {
@@ -354,19 +354,19 @@ namespace PELDEBEX.Client.Outlook.Sync
 
             // Loads the existing header by contact id and overwrites its Outlook link and both
             // sync times. A new header is built only when none exists.
-            var temp = ServerProvider.Server.ContactDB.LoadContactHeader(contactId);
-            if (temp != null)
+            var contactHeader = ServerProvider.Server.ContactDB.LoadContactHeader(contactId);
+            if (contactHeader != null)
             {
-                temp.OutlookEntryId = entryId;
-                temp.OutlookStoreId = storeId;
-                temp.OutlookFolderId = folderId;
+                contactHeader.OutlookEntryId = entryId;
+                contactHeader.OutlookStoreId = storeId;
+                contactHeader.OutlookFolderId = folderId;
 
-                temp.LastSync = lastSync;
-                temp.LastSyncExternal = lastSyncExternal;
+                contactHeader.LastSync = lastSync;
+                contactHeader.LastSyncExternal = lastSyncExternal;
             }
             else
             {
-                temp = new ContactHeaderLong
+                contactHeader = new ContactHeaderLong
                 {
                     Id = contactId,
                     OutlookEntryId = entryId,
@@ -379,15 +379,15 @@ namespace PELDEBEX.Client.Outlook.Sync
 
             try
             {
-                ServerProvider.Server.ContactDB.SaveOrUpdateContactHeaders(temp);
+                ServerProvider.Server.ContactDB.SaveOrUpdateContactHeaders(contactHeader);
             }
             catch (Exception ex)
             {
-                m_logger.Error(string.Format("Failed to save or update contact header from server! {0}", GetHeaderDestLog(temp)), ex);
+                m_logger.Error(string.Format("Failed to save or update contact header from server! {0}", GetHeaderDestLog(contactHeader)), ex);
                 throw new ApplicationException("Failed to save or update contact header from server!", ex);
             }
 
-            return temp;
+            return contactHeader;
         }
 
 
@@ -885,15 +885,15 @@ namespace PELDEBEX.Client.Outlook.Sync
                         if (phoneItem.IsDefault) rdoItem.CompanyMainTelephoneNumber = phoneItem.ToString();
                     }
 
-                    foreach (var proAddressItem in companyLong.PostAddresses)
+                    foreach (var postAddressItem in companyLong.PostAddresses)
                     {
-                        if (proAddressItem.IsDefault)
+                        if (postAddressItem.IsDefault)
                         {
-                            rdoItem.BusinessAddressCity = proAddressItem.City;
-                            rdoItem.BusinessAddressCountry = proAddressItem.Country;
-                            rdoItem.BusinessAddressPostalCode = proAddressItem.PostalCode;
-                            rdoItem.BusinessAddressState = proAddressItem.Province;
-                            rdoItem.BusinessAddressStreet = proAddressItem.Street;
+                            rdoItem.BusinessAddressCity = postAddressItem.City;
+                            rdoItem.BusinessAddressCountry = postAddressItem.Country;
+                            rdoItem.BusinessAddressPostalCode = postAddressItem.PostalCode;
+                            rdoItem.BusinessAddressState = postAddressItem.Province;
+                            rdoItem.BusinessAddressStreet = postAddressItem.Street;
                         }
                     }
                 }
@@ -929,7 +929,7 @@ namespace PELDEBEX.Client.Outlook.Sync
             // Categories are reset first, so an empty result clears them in Outlook.
             rdoItem.Categories = string.Empty;
 
-            var sb = new List<string>();
+            var categoryNames = new List<string>();
 
             var ids = Shared.EntityRelationDB.ListAllIds(EntityType.Contact, contactLong.Contact.Id,
                 EntityType.Category_Deprecated, EntityRelationType.Primary);
@@ -944,13 +944,13 @@ namespace PELDEBEX.Client.Outlook.Sync
                     // server header exists for them.
                     if (item.ParentId == root.CategoryId)
                     {
-                        var temp = ServerProvider.Server.CategoryDB.LoadCategoryHeader(item.CategoryId);
-                        if (temp != null) sb.Add(item.CategoryName);
+                        var categoryHeader = ServerProvider.Server.CategoryDB.LoadCategoryHeader(item.CategoryId);
+                        if (categoryHeader != null) categoryNames.Add(item.CategoryName);
                     }
                 }
             }
 
-            if (sb.Count > 0) rdoItem.Categories = string.Join(",", sb.ToArray());
+            if (categoryNames.Count > 0) rdoItem.Categories = string.Join(",", categoryNames.ToArray());
         }
 
         private static void BuildEmailAddresses(ContactLong contactLong, ref RDOContactItem rdoItem)
@@ -1024,23 +1024,23 @@ namespace PELDEBEX.Client.Outlook.Sync
 
             var remainder = new List<PhoneNumber>();
 
-            var set1 = false; //Assistant
-            var set2 = false; //Business
-            var set3 = false; //Business 2
-            var set4 = false; //Business Fax
-            var set5 = false; //Car
-            var set6 = false; //Home
-            var set7 = false; //Home 2
-            var set8 = false; //Home Fax
-            var set9 = false; //ISDN
-            var set10 = false; //Mobile
-            var set11 = false; //Other
-            var set12 = false; //Other Fax
-            var set13 = false; //Pager
-            var set14 = false; //Primary
-            var set15 = false; //Radio
-            var set16 = false; //Telex
-            var set17 = false; //TTY/TDD
+            var assistantSet = false;
+            var businessSet = false;
+            var business2Set = false;
+            var businessFaxSet = false;
+            var carSet = false;
+            var homeSet = false;
+            var home2Set = false;
+            var homeFaxSet = false;
+            var isdnSet = false;
+            var mobileSet = false;
+            var otherSet = false;
+            var otherFaxSet = false;
+            var pagerSet = false;
+            var primarySet = false;
+            var radioSet = false;
+            var telexSet = false;
+            var ttyTddSet = false;
 
             // Labels are matched without case and without trailing colons. "Work" and "Work 2" are
             // treated the same as "Business" and "Business 2". Each Outlook field takes only the
@@ -1054,98 +1054,98 @@ namespace PELDEBEX.Client.Outlook.Sync
                 }
 
                 if (phone.Label.TrimEnd(':').Equals("Assistant", StringComparison.CurrentCultureIgnoreCase) &&
-                    !set1)
+                    !assistantSet)
                 {
                     rdoItem.AssistantTelephoneNumber = phone.ToString();
-                    set1 = true;
+                    assistantSet = true;
                 }
                 else if (
                     (phone.Label.TrimEnd(':').Equals("Business", StringComparison.CurrentCultureIgnoreCase) ||
-                     phone.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !set2)
+                     phone.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !businessSet)
                 {
                     rdoItem.BusinessTelephoneNumber = phone.ToString();
-                    set2 = true;
+                    businessSet = true;
                 }
                 else if (
                     (phone.Label.TrimEnd(':').Equals("Business 2", StringComparison.CurrentCultureIgnoreCase) ||
-                     phone.Label.TrimEnd(':').Equals("Work 2", StringComparison.CurrentCultureIgnoreCase)) && !set3)
+                     phone.Label.TrimEnd(':').Equals("Work 2", StringComparison.CurrentCultureIgnoreCase)) && !business2Set)
                 {
                     rdoItem.Business2TelephoneNumber = phone.ToString();
-                    set3 = true;
+                    business2Set = true;
                 }
                 else if (phone.Label.TrimEnd(':').Equals("Business Fax", StringComparison.CurrentCultureIgnoreCase) &&
-                         !set4)
+                         !businessFaxSet)
                 {
                     rdoItem.BusinessFaxNumber = phone.ToString();
-                    set4 = true;
+                    businessFaxSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Car", StringComparison.CurrentCultureIgnoreCase) && !set5)
+                else if (phone.Label.TrimEnd(':').Equals("Car", StringComparison.CurrentCultureIgnoreCase) && !carSet)
                 {
                     rdoItem.CarTelephoneNumber = phone.ToString();
-                    set5 = true;
+                    carSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !set6)
+                else if (phone.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !homeSet)
                 {
                     rdoItem.HomeTelephoneNumber = phone.ToString();
-                    set6 = true;
+                    homeSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Home 2", StringComparison.CurrentCultureIgnoreCase) && !set7)
+                else if (phone.Label.TrimEnd(':').Equals("Home 2", StringComparison.CurrentCultureIgnoreCase) && !home2Set)
                 {
                     rdoItem.Home2TelephoneNumber = phone.ToString();
-                    set7 = true;
+                    home2Set = true;
                 }
                 else if (phone.Label.TrimEnd(':').Equals("Home Fax", StringComparison.CurrentCultureIgnoreCase) &&
-                         !set8)
+                         !homeFaxSet)
                 {
                     rdoItem.HomeFaxNumber = phone.ToString();
-                    set8 = true;
+                    homeFaxSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("ISDN", StringComparison.CurrentCultureIgnoreCase) && !set9)
+                else if (phone.Label.TrimEnd(':').Equals("ISDN", StringComparison.CurrentCultureIgnoreCase) && !isdnSet)
                 {
                     rdoItem.ISDNNumber = phone.ToString();
-                    set9 = true;
+                    isdnSet = true;
                 }
                 else if (phone.Label.TrimEnd(':').Equals("Mobile", StringComparison.CurrentCultureIgnoreCase) &&
-                         !set10)
+                         !mobileSet)
                 {
                     rdoItem.MobileTelephoneNumber = phone.ToString();
-                    set10 = true;
+                    mobileSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !set11)
+                else if (phone.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !otherSet)
                 {
                     rdoItem.OtherTelephoneNumber = phone.ToString();
-                    set11 = true;
+                    otherSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Other Fax", StringComparison.CurrentCultureIgnoreCase) && !set12)
+                else if (phone.Label.TrimEnd(':').Equals("Other Fax", StringComparison.CurrentCultureIgnoreCase) && !otherFaxSet)
                 {
                     rdoItem.OtherFaxNumber = phone.ToString();
-                    set12 = true;
+                    otherFaxSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Pager", StringComparison.CurrentCultureIgnoreCase) && !set13)
+                else if (phone.Label.TrimEnd(':').Equals("Pager", StringComparison.CurrentCultureIgnoreCase) && !pagerSet)
                 {
                     rdoItem.PagerNumber = phone.ToString();
-                    set13 = true;
+                    pagerSet = true;
                 }
                 else if (phone.Label.TrimEnd(':').Equals("Primary", StringComparison.CurrentCultureIgnoreCase) &&
-                         !set14)
+                         !primarySet)
                 {
                     rdoItem.PrimaryTelephoneNumber = phone.ToString();
-                    set14 = true;
+                    primarySet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Radio", StringComparison.CurrentCultureIgnoreCase) && !set15)
+                else if (phone.Label.TrimEnd(':').Equals("Radio", StringComparison.CurrentCultureIgnoreCase) && !radioSet)
                 {
                     rdoItem.RadioTelephoneNumber = phone.ToString();
-                    set15 = true;
+                    radioSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("Telex", StringComparison.CurrentCultureIgnoreCase) && !set16)
+                else if (phone.Label.TrimEnd(':').Equals("Telex", StringComparison.CurrentCultureIgnoreCase) && !telexSet)
                 {
                     rdoItem.TelexNumber = phone.ToString();
-                    set16 = true;
+                    telexSet = true;
                 }
-                else if (phone.Label.TrimEnd(':').Equals("TTY/TDD", StringComparison.CurrentCultureIgnoreCase) && !set17)
+                else if (phone.Label.TrimEnd(':').Equals("TTY/TDD", StringComparison.CurrentCultureIgnoreCase) && !ttyTddSet)
                 {
                     rdoItem.TTYTDDTelephoneNumber = phone.ToString();
-                    set17 = true;
+                    ttyTddSet = true;
                 }
                 else
                 {
@@ -1176,10 +1176,10 @@ namespace PELDEBEX.Client.Outlook.Sync
 
             var remainder = new List<PostAddress>();
 
-            var set1 = false; //Business
-            var set2 = false; //Home
-            var set3 = false; //Other
-            var set4 = false; //Mailing
+            var businessSet = false;
+            var homeSet = false;
+            var otherSet = false;
+            var mailingSet = false;
 
             foreach (var address in peldebexContact.PostAddresses)
             {
@@ -1192,7 +1192,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                 // Labels "Business" and "Work" both go to the business address, matching the
                 // labels GetPostAddresses and the company merge produce.
                 if ((address.Label.TrimEnd(':').Equals("Business", StringComparison.CurrentCultureIgnoreCase) ||
-                     address.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !set1)
+                     address.Label.TrimEnd(':').Equals("Work", StringComparison.CurrentCultureIgnoreCase)) && !businessSet)
                 {
                     rdoItem.BusinessAddressCity = address.City;
                     rdoItem.BusinessAddressState = address.Province;
@@ -1200,9 +1200,9 @@ namespace PELDEBEX.Client.Outlook.Sync
                     rdoItem.BusinessAddressPostalCode = address.PostalCode;
                     rdoItem.BusinessAddressStreet = address.Street;
                     rdoItem.BusinessAddressPostOfficeBox = address.Additional;
-                    set1 = true;
+                    businessSet = true;
                 }
-                else if (address.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !set2)
+                else if (address.Label.TrimEnd(':').Equals("Home", StringComparison.CurrentCultureIgnoreCase) && !homeSet)
                 {
                     rdoItem.HomeAddressCity = address.City;
                     rdoItem.HomeAddressState = address.Province;
@@ -1210,9 +1210,9 @@ namespace PELDEBEX.Client.Outlook.Sync
                     rdoItem.HomeAddressPostalCode = address.PostalCode;
                     rdoItem.HomeAddressStreet = address.Street;
                     rdoItem.HomeAddressPostOfficeBox = address.Additional;
-                    set2 = true;
+                    homeSet = true;
                 }
-                else if (address.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !set3)
+                else if (address.Label.TrimEnd(':').Equals("Other", StringComparison.CurrentCultureIgnoreCase) && !otherSet)
                 {
                     rdoItem.OtherAddressCity = address.City;
                     rdoItem.OtherAddressState = address.Province;
@@ -1220,9 +1220,9 @@ namespace PELDEBEX.Client.Outlook.Sync
                     rdoItem.OtherAddressPostalCode = address.PostalCode;
                     rdoItem.OtherAddressStreet = address.Street;
                     rdoItem.OtherAddressPostOfficeBox = address.Additional;
-                    set3 = true;
+                    otherSet = true;
                 }
-                else if (address.Label.TrimEnd(':').Equals("Mailing", StringComparison.CurrentCultureIgnoreCase) && !set4)
+                else if (address.Label.TrimEnd(':').Equals("Mailing", StringComparison.CurrentCultureIgnoreCase) && !mailingSet)
                 {
                     rdoItem.MailingAddressCity = address.City;
                     rdoItem.MailingAddressState = address.Province;
@@ -1230,7 +1230,7 @@ namespace PELDEBEX.Client.Outlook.Sync
                     rdoItem.MailingAddressPostalCode = address.PostalCode;
                     rdoItem.MailingAddressStreet = address.Street;
                     rdoItem.MailingAddressPostOfficeBox = address.Additional;
-                    set4 = true;
+                    mailingSet = true;
                 }
                 else
                 {
@@ -1452,10 +1452,10 @@ namespace PELDEBEX.Client.Outlook.Sync
             // entry is resolved through its entry id to get its SMTPAddress.
             if (type == "EX")
             {
-                var contactId = OutlookObj.RdoSession.GetAddressEntryFromID(entryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
+                var addressEntry = OutlookObj.RdoSession.GetAddressEntryFromID(entryId, MAPIConstants.MAPI_BEST_ACCESS | MAPIConstants.MAPI_MODIFY);
                 return new Email
                            {
-                               Address = contactId.SMTPAddress,
+                               Address = addressEntry.SMTPAddress,
                                IsDefault = false,
                                Label = label
                            };
@@ -1478,16 +1478,16 @@ namespace PELDEBEX.Client.Outlook.Sync
 
         private static PhoneNumber GetCompanyPhone(RDOContactItem contact)
         {
-            var company = new List<PhoneNumber>();
+            var companyPhones = new List<PhoneNumber>();
             // Only the company main number is considered. When it exists it is returned as the
             // default number, and when it is empty the method returns null.
             if (!string.IsNullOrEmpty(contact.CompanyMainTelephoneNumber))
-                company.Add(GetPhoneNumber(contact.CompanyMainTelephoneNumber, "Company"));
+                companyPhones.Add(GetPhoneNumber(contact.CompanyMainTelephoneNumber, "Company"));
 
-            if (company.Count != 0)
+            if (companyPhones.Count != 0)
             {
-                company[0].IsDefault = true;
-                return company[0];
+                companyPhones[0].IsDefault = true;
+                return companyPhones[0];
             }
 
             return null;
@@ -1524,9 +1524,9 @@ namespace PELDEBEX.Client.Outlook.Sync
                 if (contactItem.Categories == null) return;
                 // Outlook categories arrive as one comma-separated string, and the empty pieces
                 // are removed.
-                var sb = contactItem.Categories.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries);
+                var categoryNames = contactItem.Categories.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (var category in sb)
+                foreach (var category in categoryNames)
                 {
                     var list = Shared.CommonDB.GetEntityItemsFromName(EntityType.Category_Deprecated, category, true);
 
