@@ -421,18 +421,18 @@ namespace PELDEBEX.Client.Outlook.Sync
                     var participant = new Participant();
                     participant.Email = recipient.Address;
                     participant.Name = recipient.Name;
-                    // Response codes 0 and 5 both mean no answer yet, 1 (the organizer) and 3 both
-                    // count as accepted; any code not listed leaves the participant status at its
-                    // default.
-                    if (recipient.MeetingResponseStatus == 2)
+                    // No response and not responded both mean no answer yet, organized and
+                    // accepted both count as accepted; any code not listed leaves the participant
+                    // status at its default.
+                    if (recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseTentative)
                         participant.Status = ParticipantStatus.Tentative;
-                    else if (recipient.MeetingResponseStatus == 0 || recipient.MeetingResponseStatus == 5)
+                    else if (recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseNone || recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseNotResponded)
                         participant.Status = ParticipantStatus.NeedsAction;
-                    else if (recipient.MeetingResponseStatus == 3 || recipient.MeetingResponseStatus == 1)
+                    else if (recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseAccepted || recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseOrganized)
                         participant.Status = ParticipantStatus.Accepted;
-                    else if (recipient.MeetingResponseStatus == 4)
+                    else if (recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseDeclined)
                         participant.Status = ParticipantStatus.Declined;
-                    else if (recipient.MeetingResponseStatus == 5)
+                    else if (recipient.MeetingResponseStatus == (int)rdoResponseStatus.olResponseNotResponded)
                         participant.Status = ParticipantStatus.NeedsAction;
                     participants.Add(participant);
                 }
