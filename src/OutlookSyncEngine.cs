@@ -238,7 +238,7 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                 }
             }
 
-            // 1. by entry id
+            // Pair by entry id first.
             Dictionary<THeaderDest, THeaderSrc> pairs = new Dictionary<THeaderDest, THeaderSrc>();
             HashSet<THeaderDest> bothChanged = new HashSet<THeaderDest>();
             HashSet<string> srcKeys = new HashSet<string>();
@@ -257,7 +257,8 @@ namespace PELDEBEX.ServerCluster.Sync.Outlook
                 }
             }
 
-            // 2. by key, with a server header that was never linked; 3. skip second copies
+            // Then by key, with a server header that was never linked; a second copy of a paired
+            // or added Outlook item is skipped.
             List<SyncStep> steps = new List<SyncStep>();
             foreach (THeaderSrc headerSrc in unpaired)
             {

@@ -17,7 +17,7 @@ using G = PELDEBEX.Client.Global.Global;
 namespace Tests
 {
     /// <summary>
-    /// Category sync (issue #7): the Outlook category list and the server's root categories, both
+    /// Category sync: the Outlook category list and the server's root categories, both
     /// ways, through the module's SyncNow on the mailbox and server stand-ins.
     /// </summary>
     public class CategorySyncTests
