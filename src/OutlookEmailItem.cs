@@ -96,9 +96,9 @@ namespace PELDEBEX.Client.Outlook.Sync
 
                 try
                 {
-                    object objMessageIdTemp = Item.get_Fields(Constants.OutlookConstants.proparam_emailitem_InternetMessageId);
-                    if (objMessageIdTemp != DBNull.Value)
-                        messageId = (string)objMessageIdTemp;
+                    object messageIdValue = Item.get_Fields(Constants.OutlookConstants.proparam_emailitem_InternetMessageId);
+                    if (messageIdValue != DBNull.Value)
+                        messageId = (string)messageIdValue;
                     else
                         messageId = Item.EntryID;
                 }
